@@ -4,7 +4,6 @@ using System.Data;
 using System.Linq;
 using System.Windows.Forms;
 using DevExpress.XtraGrid.Columns;
-using DevExpress.XtraGrid.Repository;
 using Sync.Library;
 using Microsoft.Synchronization;
 using Microsoft.Synchronization.Data;
@@ -222,8 +221,16 @@ namespace WindowsFormsApplication6
 
         }
 
+        /// <summary>
+        /// Saves each server of the list, where Add server puts the new ones; servers that have
+        /// not changed are left alone.
+        /// </summary>
         private void btnSave_Click(object sender, EventArgs e)
         {
+            foreach (SyncServer server in (SyncServers)gridServers.DataSource)
+            {
+                server.Save();
+            }
         }
 
         /// <summary>

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Data;
 using Csla;
 using Csla.Data;
-using Csla.Validation;
 using System.Data.SqlClient;
 using System.Data.Common;
 

@@ -13,7 +13,6 @@ namespace Sync.Library
  
     using Csla;
     using Csla.Data;
-    using Csla.Validation;
 
     [Serializable()]
     public class Tables : BusinessListBase<Tables, Table>
