@@ -143,10 +143,9 @@ namespace DevExpress.XtraGrid
                         if (!filling && grid.CurrentCell != null && manager != null) manager.Position = grid.CurrentCell.RowIndex;
                     };
                     // A tick takes effect when it is clicked, not when the cell is left.
-                    grid.CurrentCellDirtyStateChanged += (s, e) =>
+                    grid.CellContentClick += (s, e) =>
                     {
-                        if (grid.IsCurrentCellDirty && grid.CurrentCell is DataGridViewCheckBoxCell)
-                            grid.CommitEdit(DataGridViewDataErrorContexts.Commit);
+                        if (grid.CurrentCell is DataGridViewCheckBoxCell) grid.CommitEdit(DataGridViewDataErrorContexts.Commit);
                     };
                 }
             }
