@@ -126,9 +126,10 @@ static class Ui
         Pump();
     }
 
-    static void Pump()
+    /// <summary>Runs the form's events until the condition holds, for ten seconds at most.</summary>
+    public static void Pump(Func<bool> until = null)
     {
-        for (int i = 0; i < 10; i++)
+        for (int i = 0; i < (until == null ? 10 : 330) && (i == 0 || until?.Invoke() != true); i++)
         {
             Application.DoEvents();
             Thread.Sleep(30);

@@ -1,0 +1,175 @@
+extern alias ES;
+using System.Linq;
+using System.Windows.Forms;
+using ES::EasySync;
+using Xunit;
+
+public class EasySyncTests
+{
+    const string Remote = "IP=\"127.0.0.1\" Port=\"\" InstanceName=\"\" UserID=\"postgres\" Password=\"postgres\" DBName=\"syncremote\"";
+
+    public EasySyncTests()
+    {
+        Db.Reset();
+        Db.Items("syncmain", "items", "");
+        Db.Items("syncmain", "parts", "");
+    }
+
+    static void SaveXml(string servers)
+    {
+        var info = ES::Sync.Library.SyncInfo.NewSyncInfo();
+        info.Xml = "<Servers>" + servers + "</Servers>";
+        info.Save();
+    }
+
+    static string SavedXml() => Db.Rows("syncmain", "SELECT xml FROM syncinfo").Single();
+
+    static void TwoServers()
+    {
+        SaveXml("<Server Description=\"First\" " + Remote + "><Tables><Table Name=\"items\" RemoteName=\"\"><Column Name=\"note\" RemoteName=\"\" /></Table></Tables></Server>" +
+            "<Server Description=\"Second\" " + Remote + "><Tables><Table Name=\"parts\" RemoteName=\"remote_parts\" /></Tables></Server>");
+    }
+
+    [Fact]
+    public void E1_open_shows_saved_servers_tables_and_the_first_servers_ticks()
+    {
+        TwoServers();
+        using (SyncForm form = Ui.Open(new SyncForm()))
+        {
+            DataGridView servers = Ui.Grid(form, "gridServers"), tables = Ui.Grid(form, "gridTables"), columns = Ui.Grid(form, "gridColumns");
+            Assert.Equal(new object[] { "First", "Second" }, Enumerable.Range(0, servers.RowCount).Select(r => servers.Rows[r].Cells[0].Value));
+            Assert.True(Ui.Ticked(tables, "items"));
+            Assert.False(Ui.Ticked(tables, "parts"));
+            Ui.Select(tables, Ui.Row(tables, "items"));
+            Assert.True(Ui.Ticked(columns, "note"));
+        }
+    }
+
+    [Fact]
+    public void E2_selecting_a_server_shows_its_ticks_and_remote_names()
+    {
+        TwoServers();
+        using (SyncForm form = Ui.Open(new SyncForm()))
+        {
+            DataGridView tables = Ui.Grid(form, "gridTables");
+            Ui.Select(Ui.Grid(form, "gridServers"), 1);
+            Assert.False(Ui.Ticked(tables, "items"));
+            Assert.True(Ui.Ticked(tables, "parts"));
+            Assert.Equal("remote_parts", tables.Rows[Ui.Row(tables, "parts")].Cells["colRemoteName"].Value);
+        }
+    }
+
+    [Fact]
+    public void E3_ticks_and_remote_names_change_the_selected_servers_setup()
+    {
+        SaveXml("<Server Description=\"Only\" " + Remote + "><Tables /></Server>");
+        using (SyncForm form = Ui.Open(new SyncForm()))
+        {
+            DataGridView tables = Ui.Grid(form, "gridTables"), columns = Ui.Grid(form, "gridColumns");
+            Ui.Tick(tables, Ui.Row(tables, "items"), "colSelected", true);
+            Ui.Type(tables, Ui.Row(tables, "items"), "colRemoteName", "remote_items");
+            Ui.Select(tables, Ui.Row(tables, "items"));
+            Ui.Tick(columns, Ui.Row(columns, "note"), "colSelected", true);
+            Ui.Type(columns, Ui.Row(columns, "note"), "colRemoteName", "remark");
+            Ui.Tick(columns, Ui.Row(columns, "name"), "colSelected", false);
+            Ui.Tick(tables, Ui.Row(tables, "parts"), "colSelected", true);
+            Ui.Tick(tables, Ui.Row(tables, "parts"), "colSelected", false);
+            Ui.Click(form, "btnSave");
+        }
+        string xml = SavedXml();
+        Assert.Contains("<Table Name=\"items\" RemoteName=\"remote_items\">", xml);
+        Assert.Contains("<Column Name=\"id\" RemoteName=\"\" />", xml);
+        Assert.Contains("<Column Name=\"note\" RemoteName=\"remark\" />", xml);
+        Assert.DoesNotContain("\"name\"", xml);
+        Assert.DoesNotContain("parts", xml);
+    }
+
+    [Fact]
+    public void E4_save_inserts_once_then_updates_and_the_setup_comes_back()
+    {
+        using (SyncForm form = Ui.Open(new SyncForm()))
+        {
+            Ui.ClickAnswering(form, "btnAddServer", d => { Ui.Fill(d, "Description", "Kept"); Ui.Click(d, "btnOK"); });
+            Ui.Click(form, "btnSave");
+            DataGridView tables = Ui.Grid(form, "gridTables");
+            Ui.Tick(tables, Ui.Row(tables, "items"), "colSelected", true);
+            Ui.Click(form, "btnSave");
+        }
+        Assert.Single(Db.Rows("syncmain", "SELECT id FROM syncinfo"));
+        Assert.Contains("items", SavedXml());
+        using (SyncForm form = Ui.Open(new SyncForm()))
+        {
+            Assert.Equal("Kept", Ui.Grid(form, "gridServers").Rows[0].Cells[0].Value);
+            Assert.True(Ui.Ticked(Ui.Grid(form, "gridTables"), "items"));
+        }
+    }
+
+    [Fact]
+    public void E5_add_server_adds_on_OK_and_nothing_on_Cancel()
+    {
+        using (SyncForm form = Ui.Open(new SyncForm()))
+        {
+            Ui.ClickAnswering(form, "btnAddServer", d => { Ui.Fill(d, "Description", "Added"); Ui.Fill(d, "DBName", "syncremote"); Ui.Click(d, "btnOK"); });
+            Ui.ClickAnswering(form, "btnAddServer", d => { Ui.Fill(d, "Description", "Dropped"); Ui.Click(d, "btnCancel"); });
+            Assert.Equal(1, Ui.Grid(form, "gridServers").RowCount);
+            Ui.Click(form, "btnSave");
+        }
+        Assert.Contains("Description=\"Added\" IP=\"\" Port=\"\" InstanceName=\"\" UserID=\"\" Password=\"\" DBName=\"syncremote\"", SavedXml());
+    }
+
+    [Fact]
+    public void E6_del_server_removes_the_selected_server_and_its_ticks()
+    {
+        TwoServers();
+        using (SyncForm form = Ui.Open(new SyncForm()))
+        {
+            Ui.Click(form, "btnDeleteServer");
+            DataGridView servers = Ui.Grid(form, "gridServers");
+            Assert.Equal(1, servers.RowCount);
+            Assert.Equal("Second", servers.Rows[0].Cells[0].Value);
+            Assert.False(Ui.Ticked(Ui.Grid(form, "gridTables"), "items"));
+        }
+    }
+
+    /// <summary>One server whose database holds items as remote_items, with note as remark.</summary>
+    static void RemoteItemsServer()
+    {
+        Db.Exec("syncremote", "CREATE TABLE remote_items (id int PRIMARY KEY, name varchar(50) NOT NULL, remark varchar(50))");
+        SaveXml("<Server Description=\"Far\" " + Remote + "><Tables><Table Name=\"items\" RemoteName=\"remote_items\">" +
+            "<Column Name=\"id\" RemoteName=\"\" /><Column Name=\"name\" RemoteName=\"\" /><Column Name=\"note\" RemoteName=\"remark\" /></Table></Tables></Server>");
+    }
+
+    [Fact]
+    public void E7_configure_server_provisions_main_under_local_names_and_the_server_under_remote_names()
+    {
+        RemoteItemsServer();
+        using (SyncForm form = Ui.Open(new SyncForm()))
+            Assert.False(Ui.ClickAnswering(form, "button1", d => d.Close()));
+        string main = Db.Rows("syncmain", "SELECT config_data FROM scope_info JOIN scope_config ON config_id = scope_config_id WHERE scope_name = 'Areas1'").Single();
+        string remote = Db.Rows("syncremote", "SELECT config_data FROM scope_info JOIN scope_config ON config_id = scope_config_id WHERE scope_name = 'Areas1'").Single();
+        Assert.Contains("<TableName>[items]</TableName>", main);
+        Assert.Contains("<UnquotedName>note</UnquotedName>", main);
+        Assert.Contains("<TableName>[remote_items]</TableName>", remote);
+        Assert.Contains("<UnquotedName>remark</UnquotedName>", remote);
+    }
+
+    [Fact]
+    public void E8_sync_downloads_each_servers_rows_into_main_and_shows_the_progress()
+    {
+        RemoteItemsServer();
+        Db.ItemsProcedures();
+        Db.Exec("syncmain", "INSERT INTO items VALUES (1, 'one', 'main'), (2, 'two', 'main')");
+        Db.Exec("syncremote", "INSERT INTO remote_items VALUES (2, 'zwei', 'far'), (3, 'drei', 'far')");
+        using (SyncForm form = Ui.Open(new SyncForm()))
+        {
+            Ui.Click(form, "button1");
+            Ui.Click(form, "btnSync");
+            ListBox status = null;
+            Ui.Pump(() => (status = (ListBox)Application.OpenForms.OfType<ProgressForm>().FirstOrDefault()?.Controls["lstStatus"]) != null && status.Items.Contains("Ready"));
+            Assert.Equal(new[] { "Downloading", "Table : items", "Change Applied : 2", "Inserts Applied : 1", "Updates Applied : 1", "Deletes Applied : 0", "Ready" },
+                status.Items.Cast<string>());
+        }
+        Assert.Equal(new[] { "1|one|main", "2|zwei|far", "3|drei|far" }, Db.Rows("syncmain", "SELECT * FROM items ORDER BY id"));
+        Assert.Equal(new[] { "2|zwei|far", "3|drei|far" }, Db.Rows("syncremote", "SELECT * FROM remote_items ORDER BY id"));
+    }
+}
