@@ -129,10 +129,11 @@ static class Ui
     /// <summary>Runs the form's events until the condition holds, for ten seconds at most.</summary>
     public static void Pump(Func<bool> until = null)
     {
-        for (int i = 0; i < (until == null ? 10 : 330) && (i == 0 || until?.Invoke() != true); i++)
+        for (int i = 0; i < (until == null ? 10 : 330); i++)
         {
             Application.DoEvents();
             Thread.Sleep(30);
+            if (until != null && until()) return;
         }
     }
 

@@ -3,7 +3,6 @@
 // SelectIncrementalChangesCommand gives, and the destination updates the rows it has and inserts
 // the others. It deletes nothing. It works through the connections and commands it is handed.
 using System;
-using System.Collections.Generic;
 using Microsoft.Synchronization.Data;
 
 namespace Microsoft.Synchronization
@@ -60,9 +59,14 @@ namespace Microsoft.Synchronization
             var remote = (DbSyncProvider)RemoteProvider;
             var statistics = new SyncOperationStatistics();
             // Each leg is true for an upload (local to remote) and false for a download.
-            var legs = new List<bool>();
-            if (Direction != SyncDirectionOrder.Download) legs.Add(true);
-            if (Direction != SyncDirectionOrder.Upload) legs.Insert(Direction == SyncDirectionOrder.DownloadAndUpload ? 0 : legs.Count, false);
+            bool[] legs;
+            switch (Direction)
+            {
+                case SyncDirectionOrder.Upload: legs = new[] { true }; break;
+                case SyncDirectionOrder.Download: legs = new[] { false }; break;
+                case SyncDirectionOrder.UploadAndDownload: legs = new[] { true, false }; break;
+                default: legs = new[] { false, true }; break;
+            }
 
             // The states follow the order of SyncDirectionOrder: Upload gives Uploading, and so on.
             StateChanged?.Invoke(this, new SyncOrchestratorStateChangedEventArgs((SyncOrchestratorState)((int)Direction + 1)));
