@@ -15,7 +15,9 @@ if [ ! -s "$data/PG_VERSION" ]; then
   [ "$(id -u)" = 0 ] && chown postgres: "$data"
   as_pg "$bin/initdb" -D "$data" -U postgres --auth=trust -E UTF8 >/dev/null
 fi
-if ! as_pg "$bin/pg_ctl" -D "$data" status >/dev/null 2>&1; then
+if ! "$bin/pg_isready" -q -h 127.0.0.1 -p 5432; then
+  # A lock file left by a server of an earlier machine may name a pid that is now another process.
+  rm -f "$data/postmaster.pid" /tmp/.s.PGSQL.5432.lock
   as_pg "$bin/pg_ctl" -D "$data" -l "$data/server.log" -w \
     -o "-c listen_addresses=127.0.0.1 -p 5432 -k /tmp" start >/dev/null
 fi
