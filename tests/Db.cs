@@ -21,7 +21,7 @@ static class Db
         Sync.Library.Settings.ConnStringMain = Main;
         Sync.Library.Settings.ConnStringRemote = Remote;
         Exec("syncmain", "TRUNCATE syncinfo, syncserver, synctable, synccolumn RESTART IDENTITY; DROP TABLE IF EXISTS items, parts CASCADE;" +
-            "DROP FUNCTION IF EXISTS items_selectchanges, items_insert, items_update");
+            "DROP FUNCTION IF EXISTS items_selectchanges, items_insert, items_update, items_delete");
         foreach (string db in new[] { "syncmain", "syncremote" })
             Exec(db, "DELETE FROM scope_info; DELETE FROM scope_config; DROP TABLE IF EXISTS items, remote_items, parts CASCADE");
     }
@@ -66,7 +66,9 @@ BEGIN INSERT INTO items VALUES (items_insert.id, items_insert.name, items_insert
 CREATE FUNCTION items_update(id int, name varchar, note varchar, sync_force_write int, sync_min_timestamp bigint, OUT sync_row_count int)
   LANGUAGE plpgsql AS $$
 BEGIN UPDATE items i SET name = items_update.name, note = items_update.note WHERE i.id = items_update.id;
-GET DIAGNOSTICS sync_row_count = ROW_COUNT; END $$;");
+GET DIAGNOSTICS sync_row_count = ROW_COUNT; END $$;
+CREATE FUNCTION items_delete(id int, sync_force_write int, sync_min_timestamp bigint, OUT sync_row_count int) LANGUAGE plpgsql AS $$
+BEGIN DELETE FROM items i WHERE i.id = items_delete.id; GET DIAGNOSTICS sync_row_count = ROW_COUNT; END $$;");
     }
 }
 

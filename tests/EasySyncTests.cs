@@ -162,14 +162,24 @@ public class EasySyncTests
         Db.Exec("syncremote", "INSERT INTO remote_items VALUES (2, 'zwei', 'far'), (3, 'drei', 'far')");
         using (SyncForm form = Ui.Open(new SyncForm()))
         {
+            // Each Sync opens a progress window of its own; the lines of the newest one.
+            string[] SyncAndWait()
+            {
+                Ui.Click(form, "btnSync");
+                ListBox status = (ListBox)Application.OpenForms.OfType<ProgressForm>().Last().Controls["lstStatus"];
+                Ui.Pump(() => status.Items.Contains("Ready"));
+                return status.Items.Cast<string>().ToArray();
+            }
             Ui.Click(form, "button1");
-            Ui.Click(form, "btnSync");
-            ListBox status = null;
-            Ui.Pump(() => (status = (ListBox)Application.OpenForms.OfType<ProgressForm>().FirstOrDefault()?.Controls["lstStatus"]) != null && status.Items.Contains("Ready"));
             Assert.Equal(new[] { "Downloading", "Table : items", "Change Applied : 2", "Inserts Applied : 1", "Updates Applied : 1", "Deletes Applied : 0", "Ready" },
-                status.Items.Cast<string>());
+                SyncAndWait());
+            Assert.Equal(new[] { "1|one|main", "2|zwei|far", "3|drei|far" }, Db.Rows("syncmain", "SELECT * FROM items ORDER BY id"));
+
+            Db.Exec("syncremote", "UPDATE remote_items SET name = 'tri' WHERE id = 3; INSERT INTO remote_items VALUES (4, 'vier', 'far'); DELETE FROM remote_items WHERE id = 2");
+            Assert.Equal(new[] { "Downloading", "Table : items", "Change Applied : 3", "Inserts Applied : 1", "Updates Applied : 1", "Deletes Applied : 1", "Ready" },
+                SyncAndWait());
         }
-        Assert.Equal(new[] { "1|one|main", "2|zwei|far", "3|drei|far" }, Db.Rows("syncmain", "SELECT * FROM items ORDER BY id"));
-        Assert.Equal(new[] { "2|zwei|far", "3|drei|far" }, Db.Rows("syncremote", "SELECT * FROM remote_items ORDER BY id"));
+        Assert.Equal(new[] { "1|one|main", "3|tri|far", "4|vier|far" }, Db.Rows("syncmain", "SELECT * FROM items ORDER BY id"));
+        Assert.Equal(new[] { "3|tri|far", "4|vier|far" }, Db.Rows("syncremote", "SELECT * FROM remote_items ORDER BY id"));
     }
 }

@@ -151,13 +151,19 @@ public class WindowsFormsApplication6Tests
         using (Form1 form = OpenWithItemsTicked())
         {
             Ui.Click(form, "button1");
-            Db.Exec("syncmain", "INSERT INTO items VALUES (3, 'three', 'main')");
+            Db.Exec("syncmain", "INSERT INTO items VALUES (3, 'three', 'main'); UPDATE items SET name = 'eins' WHERE id = 1");
             Db.Exec("syncremote", "INSERT INTO items VALUES (4, 'four', 'remote'); UPDATE items SET name = 'uno' WHERE id = 1");
             Ui.Click(form, "btnSync");
+            // Upload runs first, so main's change of row 1 wins over the remote's.
+            foreach (string db in new[] { "syncmain", "syncremote" })
+                Assert.Equal(new[] { "1|eins|main", "2|two|remote", "3|three|main", "4|four|remote" }, Db.Rows(db, "SELECT * FROM items ORDER BY id"));
+
+            Db.Exec("syncmain", "DELETE FROM items WHERE id = 2");
+            Db.Exec("syncremote", "UPDATE items SET name = 'tres' WHERE id = 3; INSERT INTO items VALUES (5, 'five', 'remote'); DELETE FROM items WHERE id = 4");
+            Ui.Click(form, "btnSync");
         }
-        // Upload runs first, so main's row 1 wins over the remote change.
         foreach (string db in new[] { "syncmain", "syncremote" })
-            Assert.Equal(new[] { "1|one|main", "2|two|remote", "3|three|main", "4|four|remote" }, Db.Rows(db, "SELECT * FROM items ORDER BY id"));
+            Assert.Equal(new[] { "1|eins|main", "3|tres|main", "5|five|remote" }, Db.Rows(db, "SELECT * FROM items ORDER BY id"));
     }
 
     [Fact]

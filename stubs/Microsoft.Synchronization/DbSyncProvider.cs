@@ -1,12 +1,19 @@
 // Stand-in for Microsoft's sync runtime (Microsoft.Synchronization.Data; not project code):
 // providers, adapters and the scope description types. A provider reads rows through an adapter's
-// SelectIncrementalChangesCommand and applies them through its UpdateCommand, then its
-// InsertCommand where @sync_row_count (or the count of rows changed) says no row was updated.
+// SelectIncrementalChangesCommand and keeps, in its scope's scope_info row (scope_sync_knowledge),
+// what each table held when the last sync ended; it sends the rows inserted or changed since and
+// the keys deleted since, keyed by the adapter's RowIdColumns (every row where nothing is kept). It
+// applies a row through its UpdateCommand, then its InsertCommand where @sync_row_count (or the
+// count of rows changed) says no row was updated, and a deleted key through its DeleteCommand.
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Data;
+using System.Globalization;
+using System.IO;
 using System.Linq;
+using Microsoft.Synchronization.Data.SqlServer;
 
 namespace Microsoft.Synchronization.Data
 {
@@ -107,6 +114,10 @@ namespace Microsoft.Synchronization.Data
     public class DbSyncProvider : SyncProvider
     {
         private bool opened;
+        /// <summary>What each table of the scope held when the last sync ended, one DataTable a table.</summary>
+        private DataSet known;
+        /// <summary>The tables and keys of the rows that this session wrote on this side.</summary>
+        private HashSet<string> written;
 
         public IDbConnection Connection { get; set; }
         public string ScopeName { get; set; }
@@ -125,6 +136,25 @@ namespace Microsoft.Synchronization.Data
         {
             opened = Connection.State != ConnectionState.Open;
             if (opened) Connection.Open();
+            written = new HashSet<string>();
+            known = new DataSet();
+            if (Database.Command(Connection, "SELECT scope_sync_knowledge FROM scope_info WHERE scope_name = @name",
+                "@name", ScopeName).ExecuteScalar() is string xml)
+                known.ReadXml(new StringReader(xml), XmlReadMode.ReadSchema);
+        }
+
+        /// <summary>Keeps what each table of this side's adapters holds now, as the session ends well.</summary>
+        internal void KeepTables()
+        {
+            foreach (DbSyncAdapter adapter in SyncAdapters)
+            {
+                if (known.Tables.Contains(adapter.TableName)) known.Tables.Remove(adapter.TableName);
+                known.Tables.Add(Read(adapter));
+            }
+            var text = new StringWriter();
+            known.WriteXml(text, XmlWriteMode.WriteSchema);
+            Database.Command(Connection, "UPDATE scope_info SET scope_sync_knowledge = @knowledge WHERE scope_name = @name",
+                "@knowledge", text.ToString(), "@name", ScopeName).ExecuteNonQuery();
         }
 
         internal void EndSession()
@@ -141,8 +171,8 @@ namespace Microsoft.Synchronization.Data
 
         /// <summary>
         /// Runs a command on this side's connection. Parameters with a source column take the row's
-        /// value, and the other @sync_ inputs 0: no sync knowledge is kept, so every session starts
-        /// from timestamp 0 and forces no write.
+        /// value, and the other @sync_ inputs 0: the stand-in keeps no timestamps and forces no
+        /// write.
         /// </summary>
         IDbCommand Prepare(IDbCommand command, IDictionary<string, object> row)
         {
@@ -158,31 +188,73 @@ namespace Microsoft.Synchronization.Data
             return command;
         }
 
-        /// <summary>The rows of a table, named as the other side's mappings know them.</summary>
-        internal List<Dictionary<string, object>> SelectChanges(DbSyncAdapter adapter)
+        /// <summary>The rows of a table as this side names them, in a DataTable named as the adapter's table.</summary>
+        DataTable Read(DbSyncAdapter adapter)
         {
-            var rows = new List<Dictionary<string, object>>();
+            var table = new DataTable(adapter.TableName);
             using (IDataReader reader = Prepare(adapter.SelectIncrementalChangesCommand, null).ExecuteReader())
             {
+                for (int i = 0; i < reader.FieldCount; i++) table.Columns.Add(reader.GetName(i), reader.GetFieldType(i));
+                var values = new object[reader.FieldCount];
                 while (reader.Read())
                 {
-                    var row = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-                    for (int i = 0; i < reader.FieldCount; i++)
-                    {
-                        string name = reader.GetName(i);
-                        DbSyncColumnMapping mapping = adapter.ColumnMappings.FirstOrDefault(m => Same(m.LocalName, name));
-                        row[mapping != null ? mapping.RemoteName : name] = reader.GetValue(i);
-                    }
-                    rows.Add(row);
+                    reader.GetValues(values);
+                    table.Rows.Add(values);
                 }
             }
-            return rows;
+            return table;
         }
 
-        internal DbSyncTableProgress ApplyChanges(DbSyncAdapter adapter, List<Dictionary<string, object>> rows)
+        static Dictionary<string, object> Values(DataRow row) =>
+            row.Table.Columns.Cast<DataColumn>().ToDictionary(c => c.ColumnName, c => row[c], StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>The table and key of a row as this side names them; a table without key columns is keyed by all.</summary>
+        static string Key(DbSyncAdapter adapter, Dictionary<string, object> row) =>
+            adapter.TableName + "\u001e" + string.Join("\u001f", (adapter.RowIdColumns.Count > 0 ? adapter.RowIdColumns : (IEnumerable<string>)row.Keys)
+                .Select(c => Convert.ToString(row[c], CultureInfo.InvariantCulture)));
+
+        /// <summary>
+        /// The rows of a table inserted or changed since the last sync and the keys deleted since,
+        /// named as the other side's mappings know them; rows that this session wrote here are left
+        /// out, so a two-way session does not send them back.
+        /// </summary>
+        internal List<(Dictionary<string, object> Row, bool Deleted)> SelectChanges(DbSyncAdapter adapter)
+        {
+            var kept = new Dictionary<string, Dictionary<string, object>>();
+            if (known.Tables.Contains(adapter.TableName))
+                foreach (DataRow row in known.Tables[adapter.TableName].Rows)
+                    kept[Key(adapter, Values(row))] = Values(row);
+
+            var changes = new List<(Dictionary<string, object>, bool)>();
+            foreach (DataRow now in Read(adapter).Rows)
+            {
+                Dictionary<string, object> row = Values(now);
+                string key = Key(adapter, row);
+                bool same = kept.TryGetValue(key, out Dictionary<string, object> old) &&
+                    row.All(c => old.ContainsKey(c.Key) && StructuralComparisons.StructuralEqualityComparer.Equals(c.Value, old[c.Key]));
+                kept.Remove(key);
+                if (!same && !written.Contains(key)) changes.Add((Remote(adapter, row), false));
+            }
+            foreach (KeyValuePair<string, Dictionary<string, object>> gone in kept)
+                if (!written.Contains(gone.Key)) changes.Add((Remote(adapter, gone.Value), true));
+            return changes;
+        }
+
+        static Dictionary<string, object> Remote(DbSyncAdapter adapter, Dictionary<string, object> row)
+        {
+            var sent = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+            foreach (KeyValuePair<string, object> column in row)
+            {
+                DbSyncColumnMapping mapping = adapter.ColumnMappings.FirstOrDefault(m => Same(m.LocalName, column.Key));
+                sent[mapping != null ? mapping.RemoteName : column.Key] = column.Value;
+            }
+            return sent;
+        }
+
+        internal DbSyncTableProgress ApplyChanges(DbSyncAdapter adapter, List<(Dictionary<string, object> Row, bool Deleted)> changes)
         {
             var progress = new DbSyncTableProgress(adapter.TableName);
-            foreach (Dictionary<string, object> sent in rows)
+            foreach ((Dictionary<string, object> sent, bool deleted) in changes)
             {
                 var row = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
                 foreach (KeyValuePair<string, object> column in sent)
@@ -192,7 +264,13 @@ namespace Microsoft.Synchronization.Data
                 }
                 try
                 {
-                    if (Apply(adapter.UpdateCommand, row) > 0)
+                    written.Add(Key(adapter, row));
+                    if (deleted)
+                    {
+                        // A key that is already gone here is no failure.
+                        if (Apply(adapter.DeleteCommand, row) > 0) progress.Deletes++;
+                    }
+                    else if (Apply(adapter.UpdateCommand, row) > 0)
                         progress.Updates++;
                     else if (Apply(adapter.InsertCommand, row) > 0)
                         progress.Inserts++;

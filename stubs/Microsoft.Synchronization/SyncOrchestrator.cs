@@ -1,7 +1,8 @@
-// Stand-in for Microsoft's sync runtime (Microsoft.Synchronization; not project code). It keeps no
-// change tracking: each leg of a session sends every row that the source's
-// SelectIncrementalChangesCommand gives, and the destination updates the rows it has and inserts
-// the others. It deletes nothing. It works through the connections and commands it is handed.
+// Stand-in for Microsoft's sync runtime (Microsoft.Synchronization; not project code). Each leg of
+// a session sends what changed on the source since the last sync (DbSyncProvider.SelectChanges),
+// and the destination updates the rows it has, inserts the others and deletes the deleted keys. A
+// second leg leaves out the rows that the first wrote, so a row changed on both sides ends as the
+// first leg's source has it. It works through the connections and commands it is handed.
 using System;
 using Microsoft.Synchronization.Data;
 
@@ -100,6 +101,8 @@ namespace Microsoft.Synchronization
                         SessionProgress?.Invoke(this, new SyncStagedProgressEventArgs(completed, total));
                     }
                 }
+                local.KeepTables();
+                remote.KeepTables();
             }
             finally
             {

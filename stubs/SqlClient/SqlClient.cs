@@ -93,7 +93,8 @@ namespace System.Data.SqlClient
         public bool IsNullable => true;
         public DataRowVersion SourceVersion { get; set; } = DataRowVersion.Current;
 
-        internal string Name => ParameterName.TrimStart('@').ToLowerInvariant();
+        /// <summary>The name without the one @ that SQL Server's names begin with.</summary>
+        internal string Name => (ParameterName.StartsWith("@") ? ParameterName.Substring(1) : ParameterName).ToLowerInvariant();
 
         internal NpgsqlParameter ToNpgsql()
         {

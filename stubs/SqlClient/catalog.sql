@@ -25,6 +25,9 @@ CREATE OR REPLACE FUNCTION public.object_id(name text) RETURNS int LANGUAGE sql 
   $f$ SELECT to_regclass(lower(translate(name, '[]', '""')))::oid::int $f$;
 
 -- The sync runtime's scope tables, as a SQL Server database that the runtime has served holds
--- them: Provider.RemoveScope reads scope_info before anything is provisioned.
+-- them: Provider.RemoveScope reads scope_info before anything is provisioned. The sync runtime
+-- stand-in keeps what the tables held after the last sync in scope_sync_knowledge, which a setup
+-- made before it lacks.
 CREATE TABLE IF NOT EXISTS dbo.scope_info (scope_name varchar(100) NOT NULL, scope_config_id uuid);
+ALTER TABLE dbo.scope_info ADD COLUMN IF NOT EXISTS scope_sync_knowledge text;
 CREATE TABLE IF NOT EXISTS dbo.scope_config (config_id uuid NOT NULL, config_data text);

@@ -26,8 +26,8 @@ psql() { command psql -h 127.0.0.1 -U postgres -v ON_ERROR_STOP=1 -q "$@"; }
 for db in syncmain syncremote; do
   if [ -z "$(psql -d postgres -tAc "SELECT 1 FROM pg_database WHERE datname = '$db'")" ]; then
     psql -d postgres -c "CREATE DATABASE $db"
-    psql -d "$db" -f "$here/catalog.sql"
   fi
+  psql -d "$db" -f "$here/catalog.sql"
 done
 # DALRetail's schema is T-SQL; PostgreSQL spells an identity column its own way.
 if [ -z "$(psql -d syncmain -tAc "SELECT 1 FROM sys.objects WHERE name = 'syncinfo'")" ]; then

@@ -354,7 +354,7 @@ namespace WindowsFormsApplication6
             command.CommandText = commandName;
 
             // Only the key column identifies the row to delete; no other column values are sent.
-            command.Parameters.Add("@" + primaryKey.ParameterName, GetColumnType(primaryKey), GetColumnSize(primaryKey), primaryKey.UnquotedName);
+            command.Parameters.Add(primaryKey.ParameterName, GetColumnType(primaryKey), GetColumnSize(primaryKey), primaryKey.UnquotedName);
             command.Parameters.Add("@sync_force_write", SqlDbType.Int);
             command.Parameters.Add("@sync_min_timestamp", SqlDbType.BigInt);
             command.Parameters.Add("@sync_row_count", SqlDbType.Int).Direction = ParameterDirection.Output;
