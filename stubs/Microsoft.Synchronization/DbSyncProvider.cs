@@ -223,7 +223,10 @@ namespace Microsoft.Synchronization.Data
             var kept = new Dictionary<string, Dictionary<string, object>>();
             if (known.Tables.Contains(adapter.TableName))
                 foreach (DataRow row in known.Tables[adapter.TableName].Rows)
-                    kept[Key(adapter, Values(row))] = Values(row);
+                {
+                    Dictionary<string, object> values = Values(row);
+                    kept[Key(adapter, values)] = values;
+                }
 
             var changes = new List<(Dictionary<string, object>, bool)>();
             foreach (DataRow now in Read(adapter).Rows)
@@ -233,22 +236,23 @@ namespace Microsoft.Synchronization.Data
                 bool same = kept.TryGetValue(key, out Dictionary<string, object> old) &&
                     row.All(c => old.ContainsKey(c.Key) && StructuralComparisons.StructuralEqualityComparer.Equals(c.Value, old[c.Key]));
                 kept.Remove(key);
-                if (!same && !written.Contains(key)) changes.Add((Remote(adapter, row), false));
+                if (!same && !written.Contains(key)) changes.Add((Rename(adapter, row, true), false));
             }
             foreach (KeyValuePair<string, Dictionary<string, object>> gone in kept)
-                if (!written.Contains(gone.Key)) changes.Add((Remote(adapter, gone.Value), true));
+                if (!written.Contains(gone.Key)) changes.Add((Rename(adapter, gone.Value, true), true));
             return changes;
         }
 
-        static Dictionary<string, object> Remote(DbSyncAdapter adapter, Dictionary<string, object> row)
+        /// <summary>A row with its columns renamed through the adapter's mappings: to the other side's names, or back to this side's.</summary>
+        static Dictionary<string, object> Rename(DbSyncAdapter adapter, Dictionary<string, object> row, bool toRemote)
         {
-            var sent = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+            var renamed = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
             foreach (KeyValuePair<string, object> column in row)
             {
-                DbSyncColumnMapping mapping = adapter.ColumnMappings.FirstOrDefault(m => Same(m.LocalName, column.Key));
-                sent[mapping != null ? mapping.RemoteName : column.Key] = column.Value;
+                DbSyncColumnMapping mapping = adapter.ColumnMappings.FirstOrDefault(m => Same(toRemote ? m.LocalName : m.RemoteName, column.Key));
+                renamed[mapping == null ? column.Key : toRemote ? mapping.RemoteName : mapping.LocalName] = column.Value;
             }
-            return sent;
+            return renamed;
         }
 
         internal DbSyncTableProgress ApplyChanges(DbSyncAdapter adapter, List<(Dictionary<string, object> Row, bool Deleted)> changes)
@@ -256,12 +260,7 @@ namespace Microsoft.Synchronization.Data
             var progress = new DbSyncTableProgress(adapter.TableName);
             foreach ((Dictionary<string, object> sent, bool deleted) in changes)
             {
-                var row = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-                foreach (KeyValuePair<string, object> column in sent)
-                {
-                    DbSyncColumnMapping mapping = adapter.ColumnMappings.FirstOrDefault(m => Same(m.RemoteName, column.Key));
-                    row[mapping != null ? mapping.LocalName : column.Key] = column.Value;
-                }
+                Dictionary<string, object> row = Rename(adapter, sent, false);
                 try
                 {
                     written.Add(Key(adapter, row));
