@@ -73,6 +73,27 @@ public class SyncLibraryTests
     }
 
     [Fact]
+    public void SyncServer_saves_its_tables_and_their_columns()
+    {
+        SyncServer server = SyncServer.NewSyncServer();
+        server.Description = "first";
+        SyncTable table = SyncTable.NewSyncTable();
+        table.TableName = "items";
+        SyncColumn column = SyncColumn.NewSyncColumn();
+        column.ColumnName = "name";
+        table.SyncColumns.Add(column);
+        server.SyncTables.Add(table);
+        server.Save();
+
+        server = SyncServers.GetSyncServers().Single();
+        server.SyncTables.Single().RemoteTableName = "remote_items";
+        server.SyncTables.Single().SyncColumns.Single().RemoteColumnName = "remote_name";
+        server.Save();
+        Assert.Equal(new[] { server.ID + "|items|remote_items" }, Db.Rows("syncmain", "SELECT syncserverid, tablename, remotetablename FROM synctable"));
+        Assert.Equal(new[] { table.ID + "|name|remote_name" }, Db.Rows("syncmain", "SELECT tableid, columnname, remotecolumnname FROM synccolumn"));
+    }
+
+    [Fact]
     public void SyncServers_come_with_their_own_tables_and_columns()
     {
         int[] ids = { NewServer("first").ID, NewServer("second").ID };

@@ -156,6 +156,8 @@ namespace Sync.Library
                             select d).FirstOrDefault();
                 if (data != null)
                     Fetch(data);
+                else
+                    MarkNew();
             }
         }
 

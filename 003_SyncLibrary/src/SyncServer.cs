@@ -181,12 +181,14 @@ namespace Sync.Library
             using (var ctx = ContextManager<RetailDataContext>.GetManager(Settings.ConnStringMain, false))
             {
                 // FirstOrDefault gives null when no row has this ID; the object then keeps its
-                // defaults and stays marked new.
+                // defaults and is marked new.
                 var data = (from d in ctx.DataContext.SyncServers
                             where d.ID == crit.ID
                             select d).FirstOrDefault();
                 if (data != null)
                     Fetch(data);
+                else
+                    MarkNew();
             }
         }
 
@@ -229,6 +231,21 @@ namespace Sync.Library
                 // again.
                 MarkOld();
             }
+            SaveSyncTables();
+        }
+
+        /// <summary>
+        /// Saves each of the server's tables (and so their columns) under its ID; a table marked
+        /// deleted is deleted and leaves the list.
+        /// </summary>
+        private void SaveSyncTables()
+        {
+            foreach (SyncTable table in SyncTables.ToList())
+            {
+                if (table.IsDeleted) SyncTables.Remove(table);
+                table.SyncServerID = iD;
+                table.Save();
+            }
         }
 
         /// <summary>
@@ -241,6 +258,7 @@ namespace Sync.Library
                 ctx.DataContext.UpdateSyncServer(iD, description, iP, port, instanceName);
                 MarkOld();
             }
+            SaveSyncTables();
         }
 
         /// <summary>

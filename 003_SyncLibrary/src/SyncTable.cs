@@ -183,6 +183,8 @@ namespace Sync.Library
                             select d).FirstOrDefault();
                 if (data != null)
                     Fetch(data);
+                else
+                    MarkNew();
             }
         }
 
@@ -219,6 +221,21 @@ namespace Sync.Library
                 iD = new_ID ?? default(int);
                 MarkOld();
             }
+            SaveSyncColumns();
+        }
+
+        /// <summary>
+        /// Saves each of the table's columns under its ID; a column marked deleted is deleted and
+        /// leaves the list.
+        /// </summary>
+        private void SaveSyncColumns()
+        {
+            foreach (SyncColumn column in SyncColumns.ToList())
+            {
+                if (column.IsDeleted) SyncColumns.Remove(column);
+                column.TableID = iD;
+                column.Save();
+            }
         }
 
         /// <summary>
@@ -231,6 +248,7 @@ namespace Sync.Library
                 ctx.DataContext.UpdateSyncTable(iD, description, syncServerID, tableName, remoteTableName);
                 MarkOld();
             }
+            SaveSyncColumns();
         }
 
         protected override void DataPortal_DeleteSelf()

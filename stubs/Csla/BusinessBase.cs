@@ -1,9 +1,10 @@
 // Stand-in for CSLA .NET's BusinessBase (not project code): the object state (new, dirty, deleted,
 // child) that the business classes change, Save() routed to their DataPortal_ methods, and the
-// managed properties that hold child lists.
+// managed properties that hold child lists, whose changes make their owner dirty.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Linq;
 
 namespace Csla
 {
@@ -21,6 +22,11 @@ namespace Csla
             internal readonly Dictionary<string, object> Values = new Dictionary<string, object>();
             public bool FieldExists<P>(PropertyInfo<P> property) => Values.ContainsKey(property.Name);
         }
+
+        public interface ITrackStatus
+        {
+            bool IsDirty { get; }
+        }
     }
 
     internal interface IDataPortalTarget
@@ -30,22 +36,24 @@ namespace Csla
     }
 
     [Serializable]
-    public abstract class BusinessBase<T> : INotifyPropertyChanged, IDataPortalTarget where T : BusinessBase<T>
+    public abstract class BusinessBase<T> : INotifyPropertyChanged, IDataPortalTarget, Core.ITrackStatus where T : BusinessBase<T>
     {
         [field: NonSerialized]
         public event PropertyChangedEventHandler PropertyChanged;
 
         protected Core.FieldDataManager FieldManager { get; } = new Core.FieldDataManager();
 
+        private bool isSelfDirty = true;
+
         public bool IsNew { get; private set; } = true;
-        public bool IsDirty { get; private set; } = true;
+        public bool IsDirty => isSelfDirty || FieldManager.Values.Values.OfType<Core.ITrackStatus>().Any(child => child.IsDirty);
         public bool IsDeleted { get; private set; }
         public bool IsChild { get; private set; }
 
-        protected void MarkOld() { IsNew = false; IsDirty = false; }
+        protected void MarkOld() { IsNew = false; isSelfDirty = false; }
         protected void MarkNew() { IsNew = true; IsDeleted = false; MarkDirty(); }
         protected void MarkAsChild() { IsChild = true; }
-        protected void MarkDirty() { IsDirty = true; }
+        protected void MarkDirty() { isSelfDirty = true; }
 
         protected void PropertyHasChanged(string propertyName)
         {
@@ -92,12 +100,18 @@ namespace Csla
             MarkNew();
         }
 
-        void IDataPortalTarget.Fetch(object criteria) => DataPortal_Fetch(criteria);
+        void IDataPortalTarget.Fetch(object criteria)
+        {
+            MarkOld();
+            DataPortal_Fetch(criteria);
+        }
     }
 
     [Serializable]
-    public abstract class BusinessListBase<T, C> : BindingList<C>, IDataPortalTarget where T : BusinessListBase<T, C>
+    public abstract class BusinessListBase<T, C> : BindingList<C>, IDataPortalTarget, Core.ITrackStatus where T : BusinessListBase<T, C>
     {
+        public bool IsDirty => this.OfType<Core.ITrackStatus>().Any(item => item.IsDirty);
+
         public void AddRange(IEnumerable<C> items)
         {
             foreach (C item in items) Add(item);
@@ -120,7 +134,7 @@ namespace Csla
             return obj;
         }
 
-        /// <summary>Builds T and hands the criteria to DataPortal_Fetch, which marks it old where it loads.</summary>
+        /// <summary>Builds T, marks it old and hands the criteria to DataPortal_Fetch.</summary>
         public static T Fetch<T>(object criteria)
         {
             T obj = (T)Activator.CreateInstance(typeof(T), true);
