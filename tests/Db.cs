@@ -20,10 +20,10 @@ static class Db
     {
         Sync.Library.Settings.ConnStringMain = Main;
         Sync.Library.Settings.ConnStringRemote = Remote;
-        Exec("syncmain", "TRUNCATE syncinfo, syncserver, synctable, synccolumn RESTART IDENTITY; DROP TABLE IF EXISTS items, parts CASCADE;" +
-            "DROP FUNCTION IF EXISTS items_selectchanges, items_insert, items_update, items_delete");
+        Exec("syncmain", "TRUNCATE syncinfo, syncserver, synctable, synccolumn RESTART IDENTITY; DROP TABLE IF EXISTS items, parts CASCADE");
         foreach (string db in new[] { "syncmain", "syncremote" })
-            Exec(db, "DELETE FROM scope_info; DELETE FROM scope_config; DROP TABLE IF EXISTS items, remote_items, parts CASCADE");
+            Exec(db, "DELETE FROM scope_info; DELETE FROM scope_config; DROP TABLE IF EXISTS items, remote_items, parts CASCADE;" +
+                "DROP FUNCTION IF EXISTS items_selectchanges, items_insert, items_update, items_delete");
     }
 
     public static void Exec(string db, string sql)
@@ -48,10 +48,10 @@ static class Db
         return rows;
     }
 
-    /// <summary>A table (id key, name not null, note nullable) with the given rows.</summary>
+    /// <summary>A table (id key, name not null, note nullable and of no set length) with the given rows.</summary>
     public static void Items(string db, string table, string values)
     {
-        Exec(db, "CREATE TABLE " + table + " (id int PRIMARY KEY, name varchar(50) NOT NULL, note varchar(50))" +
+        Exec(db, "CREATE TABLE " + table + " (id int PRIMARY KEY, name varchar(50) NOT NULL, note varchar)" +
             (values == "" ? "" : "; INSERT INTO " + table + " VALUES " + values));
     }
 

@@ -146,24 +146,30 @@ public class WindowsFormsApplication6Tests
     {
         Db.Items("syncmain", "items", "(1, 'one', 'main')");
         Db.Items("syncremote", "items", "(2, 'two', 'remote')");
-        Db.ItemsProcedures();
         RecordServer("Shop", "id", "name", "note");
         using (Form1 form = OpenWithItemsTicked())
         {
-            Ui.Click(form, "button1");
+            Assert.False(Ui.ClickAnswering(form, "button1", d => d.Close()));
             Db.Exec("syncmain", "INSERT INTO items VALUES (3, 'three', 'main'); UPDATE items SET name = 'eins' WHERE id = 1");
             Db.Exec("syncremote", "INSERT INTO items VALUES (4, 'four', 'remote'); UPDATE items SET name = 'uno' WHERE id = 1");
-            Ui.Click(form, "btnSync");
+            Assert.False(Ui.ClickAnswering(form, "btnSync", d => d.Close()));
             // Upload runs first, so main's change of row 1 wins over the remote's.
             foreach (string db in new[] { "syncmain", "syncremote" })
                 Assert.Equal(new[] { "1|eins|main", "2|two|remote", "3|three|main", "4|four|remote" }, Db.Rows(db, "SELECT * FROM items ORDER BY id"));
 
             Db.Exec("syncmain", "DELETE FROM items WHERE id = 2");
             Db.Exec("syncremote", "UPDATE items SET name = 'tres' WHERE id = 3; INSERT INTO items VALUES (5, 'five', 'remote'); DELETE FROM items WHERE id = 4");
-            Ui.Click(form, "btnSync");
+            Assert.False(Ui.ClickAnswering(form, "btnSync", d => d.Close()));
         }
         foreach (string db in new[] { "syncmain", "syncremote" })
             Assert.Equal(new[] { "1|eins|main", "3|tres|main", "5|five|remote" }, Db.Rows(db, "SELECT * FROM items ORDER BY id"));
+    }
+
+    [Fact]
+    public void W5_sync_with_no_saved_server_shows_a_message_box()
+    {
+        using (Form1 form = Ui.Open(new Form1()))
+            Assert.True(Ui.ClickAnswering(form, "btnSync", d => d.Close()));
     }
 
     [Fact]
@@ -191,7 +197,7 @@ public class WindowsFormsApplication6Tests
         Assert.Equal(new[] { "id", "name", "note" }, W6::Wellato.Sync.Column.GetColumns("items"));
         Assert.Empty(W6::Wellato.Sync.Column.GetColumns("nosuchtable"));
 
-        var info = W6::Wellato.Sync.SyncInfo.NewSyncInfo();
+        var info = W6::Wellato.Sync.SyncInfo.GetSyncInfo();
         info.Xml = "<a />";
         info.Save();
         info = W6::Wellato.Sync.SyncInfo.GetSyncInfo();

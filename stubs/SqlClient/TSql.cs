@@ -1,8 +1,9 @@
 // Stand-in for SQL Server (not project code): turns the T-SQL that the programs send into
 // PostgreSQL. [bracketed] names become quoted lower-case names (SQL Server's names are case-blind,
 // PostgreSQL folds plain names to lower case), @parameters lower-case, uniqueidentifier uuid and
-// SCOPE_IDENTITY() lastval(); a batch is split into its statements, and IF [NOT] EXISTS (...)
-// becomes a guard that SqlCommand checks before it runs the statement that follows.
+// SCOPE_IDENTITY() lastval(), DROP PROCEDURE DROP FUNCTION (procedures are functions there); a
+// batch is split into its statements, and IF [NOT] EXISTS (...) becomes a guard that SqlCommand
+// checks before it runs the statement that follows.
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
@@ -61,6 +62,8 @@ namespace System.Data.SqlClient
                     }
                     if (text.Equals("uniqueidentifier", StringComparison.OrdinalIgnoreCase)) text = "uuid";
                     if (text.Equals("SCOPE_IDENTITY", StringComparison.OrdinalIgnoreCase)) text = "lastval";
+                    if (text.Equals("PROCEDURE", StringComparison.OrdinalIgnoreCase) &&
+                        string.Equals(current.LastOrDefault(t => t != " "), "DROP", StringComparison.OrdinalIgnoreCase)) text = "FUNCTION";
                 }
                 else if (text == "(") depth++;
                 else if (text == ")") depth--;

@@ -6,23 +6,26 @@ CREATE SCHEMA IF NOT EXISTS sys;
 DO $$ BEGIN EXECUTE format('ALTER DATABASE %I SET search_path = dbo, public', current_database()); END $$;
 SET search_path = dbo, public;
 
--- sys.objects: the user tables (type U) of schema dbo.
+-- sys.objects: the user tables (type U) of schema dbo, and its functions, which stand in for
+-- stored procedures (type P).
 CREATE OR REPLACE VIEW sys.objects AS
   SELECT c.oid::int AS object_id, c.relname::text AS name, 'U'::text AS type
   FROM pg_class c JOIN pg_namespace n ON n.oid = c.relnamespace
-  WHERE n.nspname = 'dbo' AND c.relkind IN ('r', 'p');
+  WHERE n.nspname = 'dbo' AND c.relkind IN ('r', 'p')
+  UNION ALL
+  SELECT p.oid::int, p.proname::text, 'P' FROM pg_proc p JOIN pg_namespace n ON n.oid = p.pronamespace WHERE n.nspname = 'dbo';
 
 CREATE OR REPLACE VIEW sys.columns AS
   SELECT a.attname::text AS name, a.attrelid::int AS object_id, NOT a.attnotnull AS is_nullable
-  FROM pg_attribute a JOIN sys.objects o ON o.object_id = a.attrelid::int
+  FROM pg_attribute a JOIN sys.objects o ON o.object_id = a.attrelid::int AND o.type = 'U'
   WHERE a.attnum > 0 AND NOT a.attisdropped;
 
 CREATE OR REPLACE VIEW sys.triggers AS
   SELECT t.oid::int AS object_id, t.tgname::text AS name FROM pg_trigger t WHERE NOT t.tgisinternal;
 
--- OBJECT_ID(N'[dbo].[name]'): the table's object_id, or NULL where there is none.
+-- OBJECT_ID(N'[dbo].[name]'): the table's or function's object_id, or NULL where there is none.
 CREATE OR REPLACE FUNCTION public.object_id(name text) RETURNS int LANGUAGE sql STABLE AS
-  $f$ SELECT to_regclass(lower(translate(name, '[]', '""')))::oid::int $f$;
+  $f$ SELECT COALESCE(to_regclass(lower(translate(name, '[]', '""')))::oid, to_regproc(lower(translate(name, '[]', '""')))::oid)::int $f$;
 
 -- The sync runtime's scope tables, as a SQL Server database that the runtime has served holds
 -- them: Provider.RemoveScope reads scope_info before anything is provisioned. The sync runtime

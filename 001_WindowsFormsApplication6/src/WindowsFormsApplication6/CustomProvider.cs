@@ -476,9 +476,9 @@ namespace WindowsFormsApplication6
 
         private int GetColumnSize(DbSyncColumnDescription column)
         {
-            // A missing size becomes 0, which lets ADO.NET infer the size from the value. A
-            // non-numeric size throws FormatException.
-            return int.Parse(column.Size ?? "0");
+            // A missing size becomes 0, which lets ADO.NET infer the size from the value, and
+            // "max" (nvarchar(max), varbinary(max)) becomes -1, ADO.NET's size for those.
+            return string.Equals(column.Size, "max", StringComparison.OrdinalIgnoreCase) ? -1 : int.Parse(column.Size ?? "0");
         }
     }
 

@@ -101,8 +101,9 @@ namespace WindowsFormsApplication6
 
                 LoadCheckedTables();
             }
-            catch (Exception)
-            {               
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message);
             }
         }
 
@@ -157,34 +158,39 @@ namespace WindowsFormsApplication6
 
         /// <summary>
         /// Does not provision anything, so the remote database must already hold scope "Areas1".
-        /// Exceptions here are not caught.
+        /// Any failure, such as an empty server list, is shown in a message box.
         /// </summary>
         private void btnSync_Click(object sender, EventArgs e)
         {
-            Provider prov = new Provider();
-            string ScopeName = "Areas1";
+            try
+            {
+                Provider prov = new Provider();
+                string ScopeName = "Areas1";
 
-            SqlSyncProvider localProvider;
-            SqlSyncProvider remoteProvider;
+                SqlSyncProvider localProvider;
+                SqlSyncProvider remoteProvider;
 
-            localProvider = prov.ConfigureSqlSyncProvider(Sync.Library.Settings.ConnStringMain, ScopeName);
-            remoteProvider = prov.ConfigureSqlSyncProvider(Sync.Library.Settings.ConnStringRemote, ScopeName);
+                localProvider = prov.ConfigureSqlSyncProvider(Sync.Library.Settings.ConnStringMain, ScopeName);
+                remoteProvider = prov.ConfigureSqlSyncProvider(Sync.Library.Settings.ConnStringRemote, ScopeName);
 
 
-            SyncServers servers = SyncServers.GetSyncServers();
+                SyncServers servers = SyncServers.GetSyncServers();
 
-            // Only the first server's recorded tables are used, so the server list must not be
-            // empty.
-            CustomProvider provider = new CustomProvider(ScopeName, servers[0].SyncTables);
+                // Only the first server's recorded tables are used.
+                CustomProvider provider = new CustomProvider(ScopeName, servers[0].SyncTables);
 
-            SyncOrchestrator syncAgent = new SyncOrchestrator();
-            syncAgent.LocalProvider = provider;
-            syncAgent.RemoteProvider = remoteProvider;
-            syncAgent.Direction =
-                SyncDirectionOrder.UploadAndDownload;
+                SyncOrchestrator syncAgent = new SyncOrchestrator();
+                syncAgent.LocalProvider = provider;
+                syncAgent.RemoteProvider = remoteProvider;
+                syncAgent.Direction =
+                    SyncDirectionOrder.UploadAndDownload;
 
-            syncAgent.Synchronize();
-
+                syncAgent.Synchronize();
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message);
+            }
         }
 
         private void lbTableNames_SelectedIndexChanged(object sender, EventArgs e)
@@ -198,8 +204,8 @@ namespace WindowsFormsApplication6
 
         /// <summary>
         /// Ticks every table and column recorded for any server, matching names exactly and with
-        /// case. Ticks are only set, never cleared, so the recorded tables and columns of all
-        /// servers are merged.
+        /// case; recorded names that main no longer has are passed over. Ticks are only set, never
+        /// cleared, so the recorded tables and columns of all servers are merged.
         /// </summary>
         private void LoadCheckedTables()
         {
@@ -209,12 +215,13 @@ namespace WindowsFormsApplication6
                 foreach (SyncTable syncTable in server.SyncTables)
                 {
                     Table myTable = ((Tables)gridTables.DataSource).Where(i => i.Name == syncTable.TableName).FirstOrDefault();
+                    if (myTable == null) continue;
                     myTable.Selected = true;
 
                     foreach (SyncColumn syncColumn in syncTable.SyncColumns)
                     {
                         Column myColumn = myTable.Columns.Where(i => i.Name == syncColumn.ColumnName).FirstOrDefault();
-                        myColumn.Selected = true;
+                        if (myColumn != null) myColumn.Selected = true;
                     }
                 }
             }

@@ -36,12 +36,17 @@ namespace WindowsFormsApplication6
         {
             SqlConnection cn = new SqlConnection(connString);
 
-            // RemoveScope runs its commands on this connection, so it has to be open here.
+            // RemoveScope runs its commands on this connection, so it has to be open here. It is
+            // closed again even where RemoveScope fails.
             cn.Open();
-
-            RemoveScope(cn, scopeName, "");
-
-            cn.Close();
+            try
+            {
+                RemoveScope(cn, scopeName, "");
+            }
+            finally
+            {
+                cn.Close();
+            }
 
             SqlSyncScopeProvisioning subConfig = new SqlSyncScopeProvisioning();
 
@@ -60,13 +65,13 @@ namespace WindowsFormsApplication6
                 }
                 subConfig.PopulateFromScopeDescription(tableDesc);
 
-                // With these options, existing tables are reused and Apply creates no procedures,
-                // triggers or tracking tables.
+                // With these options, existing tables are reused and Apply makes again the
+                // procedures, triggers and tracking tables that RemoveScope dropped.
                 subConfig.SetCreateTableDefault(DbSyncCreationOption.CreateOrUseExisting);
-                subConfig.SetCreateProceduresDefault(DbSyncCreationOption.Skip);
-                subConfig.SetCreateTriggersDefault(DbSyncCreationOption.Skip);
-                subConfig.SetCreateTrackingTableDefault(DbSyncCreationOption.Skip);
-                subConfig.SetPopulateTrackingTableDefault(DbSyncCreationOption.Skip);
+                subConfig.SetCreateProceduresDefault(DbSyncCreationOption.CreateOrUseExisting);
+                subConfig.SetCreateTriggersDefault(DbSyncCreationOption.CreateOrUseExisting);
+                subConfig.SetCreateTrackingTableDefault(DbSyncCreationOption.CreateOrUseExisting);
+                subConfig.SetPopulateTrackingTableDefault(DbSyncCreationOption.CreateOrUseExisting);
                 subConfig.SetCreateProceduresForAdditionalScopeDefault(DbSyncCreationOption.Skip);
                 subConfig.Apply(cn);
             }

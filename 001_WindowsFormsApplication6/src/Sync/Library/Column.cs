@@ -64,8 +64,9 @@ namespace Sync.Library
         {
             this.name = name;
             this.dBType = dBType;
+            MarkAsChild();
         }
-        private Column() { }
+        private Column() { MarkAsChild(); }
 
         public static Column GetColumn(SafeDataReader dr)
         {

@@ -78,10 +78,12 @@ namespace Sync.Library
             using (var ctx = ContextManager<RetailDataContext>.GetManager(Settings.ConnStringMain, false))
             {
                 // Only the first row is loaded; if the table holds none, fields keep their
-                // defaults and the object is never marked old, so a later save inserts a new row
+                // defaults and the object is marked new again, so a later save inserts a new row
                 // instead of updating.
                 DALRetail.SyncInfo q = ctx.DataContext.SyncInfos.Select(i => i).FirstOrDefault();
-                if (q != null)
+                if (q == null)
+                    MarkNew();
+                else
                 {
                     iD = q.ID;
                     xml = q.XML;

@@ -60,16 +60,19 @@ namespace Sync.Library
 
         /// <summary>
         /// Both constructors start with an empty column list, so Columns is not null on a newly
-        /// built table.
+        /// built table, and mark the table a child, as it lives in the Tables list.
         /// </summary>
         private Table()
         {
             columns = new Columns();
+            MarkAsChild();
         }
 
         public Table(string name)
         {
+            this.name = name;
             columns = new Columns();
+            MarkAsChild();
         }
 
         public static Table GetTable(Csla.Data.SafeDataReader dr)

@@ -48,10 +48,12 @@ namespace Wellato.Sync
         {
             this.name = name;
             this.dBType = dBType;
+            MarkAsChild();
         }
 
         private Column()
         {
+            MarkAsChild();
         }
 
         public static Column GetColumn(SafeDataReader dr)

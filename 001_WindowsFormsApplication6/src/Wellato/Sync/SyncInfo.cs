@@ -85,10 +85,13 @@ namespace Wellato.Sync
                 // Only the first stored row is used, as a single sync setup.
                 var info = mgr.DataContext.SyncInfos.Select(i => i).FirstOrDefault();
 
-                // With no stored row, ID stays 0 and Xml and Description stay empty, and MarkOld
-                // is not called here.
+                // With no stored row, ID stays 0 and Xml and Description stay empty, and the object
+                // is marked new again, so a later save inserts the row.
                 if (info == null)
+                {
+                    this.MarkNew();
                     return;
+                }
 
                 iD = info.ID;
                 xml = info.XML;

@@ -46,17 +46,20 @@ namespace Wellato.Sync
         #endregion
 
         /// <summary>
-        /// The columns list is always created, so Columns is never null after construction.
+        /// The columns list is always created, so Columns is never null after construction. A
+        /// table lives in the Tables list, so it is marked a child.
         /// </summary>
         private Table()
         {
             columns = new Columns();
+            MarkAsChild();
         }
 
         public Table(string name)
         {
             this.name = name;
             columns = new Columns();
+            MarkAsChild();
         }
 
 
