@@ -17,7 +17,7 @@ public class EasySyncTests
 
     static void SaveXml(string servers)
     {
-        var info = ES::Sync.Library.SyncInfo.NewSyncInfo();
+        var info = ES::Sync.Library.SyncInfo.GetSyncInfo();
         info.Xml = "<Servers>" + servers + "</Servers>";
         info.Save();
     }
@@ -51,11 +51,17 @@ public class EasySyncTests
         TwoServers();
         using (SyncForm form = Ui.Open(new SyncForm()))
         {
-            DataGridView tables = Ui.Grid(form, "gridTables");
-            Ui.Select(Ui.Grid(form, "gridServers"), 1);
+            DataGridView servers = Ui.Grid(form, "gridServers"), tables = Ui.Grid(form, "gridTables"), columns = Ui.Grid(form, "gridColumns");
+            Ui.Select(tables, Ui.Row(tables, "parts"));
+            Ui.Select(servers, 1);
             Assert.False(Ui.Ticked(tables, "items"));
             Assert.True(Ui.Ticked(tables, "parts"));
             Assert.Equal("remote_parts", tables.Rows[Ui.Row(tables, "parts")].Cells["colRemoteName"].Value);
+            // Neither the first server's column ticks nor the second's remote names carry over.
+            Ui.Select(tables, Ui.Row(tables, "items"));
+            Assert.False(Ui.Ticked(columns, "note"));
+            Ui.Select(servers, 0);
+            Assert.Equal("", tables.Rows[Ui.Row(tables, "parts")].Cells["colRemoteName"].Value);
         }
     }
 
@@ -101,7 +107,9 @@ public class EasySyncTests
         {
             Assert.Equal("Kept", Ui.Grid(form, "gridServers").Rows[0].Cells[0].Value);
             Assert.True(Ui.Ticked(Ui.Grid(form, "gridTables"), "items"));
+            Ui.Click(form, "btnSave");
         }
+        Assert.Contains("<Column Name=\"id\" RemoteName=\"\" />", SavedXml());
     }
 
     [Fact]
@@ -162,15 +170,16 @@ public class EasySyncTests
         Db.Exec("syncremote", "INSERT INTO remote_items VALUES (2, 'zwei', 'far'), (3, 'drei', 'far')");
         using (SyncForm form = Ui.Open(new SyncForm()))
         {
-            // Each Sync opens a progress window of its own; the lines of the newest one.
-            string[] SyncAndWait()
+            // Each Sync opens a progress window of its own; the lines of the newest one, once one
+            // begins with the given text.
+            string[] SyncAndWait(string last = "Ready")
             {
                 Ui.Click(form, "btnSync");
                 ListBox status = (ListBox)Application.OpenForms.OfType<ProgressForm>().Last().Controls["lstStatus"];
-                Ui.Pump(() => status.Items.Contains("Ready"));
+                Ui.Pump(() => status.Items.Cast<string>().Any(s => s.StartsWith(last)));
                 return status.Items.Cast<string>().ToArray();
             }
-            Ui.Click(form, "button1");
+            Assert.False(Ui.ClickAnswering(form, "button1", d => d.Close()));
             Assert.Equal(new[] { "Downloading", "Table : items", "Change Applied : 2", "Inserts Applied : 1", "Updates Applied : 1", "Deletes Applied : 0", "Ready" },
                 SyncAndWait());
             Assert.Equal(new[] { "1|one|main", "2|zwei|far", "3|drei|far" }, Db.Rows("syncmain", "SELECT * FROM items ORDER BY id"));
@@ -178,6 +187,11 @@ public class EasySyncTests
             Db.Exec("syncremote", "UPDATE remote_items SET name = 'tri' WHERE id = 3; INSERT INTO remote_items VALUES (4, 'vier', 'far'); DELETE FROM remote_items WHERE id = 2");
             Assert.Equal(new[] { "Downloading", "Table : items", "Change Applied : 3", "Inserts Applied : 1", "Updates Applied : 1", "Deletes Applied : 1", "Ready" },
                 SyncAndWait());
+
+            // A server without the scope fails in its own window, and the program goes on.
+            Db.Exec("syncremote", "DELETE FROM scope_info");
+            Assert.StartsWith("Sync Failed: ", SyncAndWait("Sync Failed: ").Last());
+            Assert.True(form.Visible);
         }
         Assert.Equal(new[] { "1|one|main", "3|tri|far", "4|vier|far" }, Db.Rows("syncmain", "SELECT * FROM items ORDER BY id"));
         Assert.Equal(new[] { "3|tri|far", "4|vier|far" }, Db.Rows("syncremote", "SELECT * FROM remote_items ORDER BY id"));

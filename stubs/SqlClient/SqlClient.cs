@@ -3,7 +3,8 @@
 // assembly that uses SqlClient, where these take the place of the framework's classes (CS0436).
 // A SQL Server connection string (Data Source host[\instance][,port]; Initial Catalog; User ID;
 // Password) reaches PostgreSQL on that host and port (5432 where none is given); the instance name
-// has no meaning there. A stored procedure is a PostgreSQL function called with its input
+// has no meaning there, but a backslash with none after it makes the Data Source not valid, as on
+// SQL Server. A stored procedure is a PostgreSQL function called with its input
 // parameters by name; its output parameters take the columns of the row it returns.
 using System.Collections.Generic;
 using System.Data.Common;
@@ -36,6 +37,7 @@ namespace System.Data.SqlClient
     {
         internal readonly NpgsqlConnection Npgsql = new NpgsqlConnection();
         string connectionString;
+        bool sourceNotValid;
 
         public SqlConnection() { }
         public SqlConnection(string connectionString) { ConnectionString = connectionString; }
@@ -48,6 +50,7 @@ namespace System.Data.SqlClient
                 connectionString = value;
                 var sql = new SqlConnectionStringBuilder(value);
                 string[] source = sql.DataSource.Split(',');
+                sourceNotValid = source[0].EndsWith("\\");
                 Npgsql.ConnectionString = new NpgsqlConnectionStringBuilder
                 {
                     Host = source[0].Split('\\')[0],
@@ -63,7 +66,11 @@ namespace System.Data.SqlClient
         public string Database => Npgsql.Database;
         public ConnectionState State => Npgsql.State;
         public int ConnectionTimeout => Npgsql.ConnectionTimeout;
-        public void Open() => Npgsql.Open();
+        public void Open()
+        {
+            if (sourceNotValid) throw new InvalidOperationException("Connection string is not valid: no instance name follows the \\ of the Data Source.");
+            Npgsql.Open();
+        }
         public void Close() => Npgsql.Close();
         public void Dispose() => Npgsql.Dispose();
         public SqlCommand CreateCommand() => new SqlCommand { Connection = this };

@@ -116,10 +116,12 @@ namespace EasySync
                 i++;
                 // The name is written as a string literal, so single quotes are doubled, e.g.
                 // O'Brien becomes 'O''Brien'. The tracking table is the table name plus
-                // "_tracking", e.g. Orders_tracking.
+                // "_tracking", e.g. Orders_tracking. A remote provider's tables, like its adapters,
+                // go by RemoteName, or Name where that is empty.
+                string tableName = (SyncProviderPosition == Microsoft.Synchronization.SyncProviderPosition.Remote && table.RemoteName != "") ? table.RemoteName : table.Name;
                 command.CommandText +=
                     " SELECT '"
-                    + table.Name.Replace("'", "''") + "' AS table_name, MAX(local_update_peer_timestamp) AS max_timestamp FROM " + table.Name +
+                    + tableName.Replace("'", "''") + "' AS table_name, MAX(local_update_peer_timestamp) AS max_timestamp FROM " + tableName +
                     "_tracking ";
                 if (i < tables.Count)
                     command.CommandText += " UNION ";
@@ -454,9 +456,9 @@ namespace EasySync
 
         int GetColumnSize(DbSyncColumnDescription column)
         {
-            // A null Size becomes 0, and "50" becomes 50. Any non-numeric text makes int.Parse
-            // throw FormatException.
-            return int.Parse(column.Size ?? "0");
+            // A null Size becomes 0, "50" becomes 50, and "max" (nvarchar(max), varbinary(max))
+            // becomes -1, ADO.NET's size for those.
+            return string.Equals(column.Size, "max", StringComparison.OrdinalIgnoreCase) ? -1 : int.Parse(column.Size ?? "0");
         }
     }
 }

@@ -131,8 +131,9 @@ namespace EasySync
                 if (Servers.Count > 0)
                     LoadCheckedTables(Servers[0].Tables);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                MessageBox.Show(ex.Message);
             }
         }
 
@@ -171,6 +172,8 @@ namespace EasySync
                         Column columnToAdd = new Column("","");
                         columnToAdd.Name = columnInXML.Attribute("Name").Value;
                         columnToAdd.RemoteName = columnInXML.Attribute("RemoteName").Value;
+                        // A stored column is a chosen one, and Save writes only those.
+                        columnToAdd.Selected = true;
                         tableToAdd.Columns.Add(columnToAdd);
                     }
 
@@ -191,8 +194,9 @@ namespace EasySync
                 if ((Boolean)e.Value)
                 {
                     // A column can only be stored once its table is configured for the focused
-                    // server. tableToEdit is null otherwise.
+                    // server. tableToEdit is null otherwise, and the tick is not stored.
                     Table tableToEdit = selectedServer.Tables.Where(i => i.Name == selectedViewTable.Name).FirstOrDefault();
+                    if (tableToEdit == null) return;
 
                     Column columnToEdit = tableToEdit.Columns.Where(i => i.Name == selectedColumn.Name).FirstOrDefault();
                     // A column that is already configured is not added again, which keeps one
@@ -209,6 +213,7 @@ namespace EasySync
                 else
                 {
                     Table tableToEdit = selectedServer.Tables.Where(i => i.Name == selectedViewTable.Name).FirstOrDefault();
+                    if (tableToEdit == null) return;
                     Column columnToEdit = tableToEdit.Columns.Where(i => i.Name == selectedColumn.Name).FirstOrDefault();
                     if (columnToEdit != null)
                     {
@@ -222,9 +227,10 @@ namespace EasySync
                 Column selectedColumn = (Column)viewColumns.GetRow(e.RowHandle);
                 Table selectedViewTable = (Table)viewTables.GetRow(viewTables.FocusedRowHandle);
                 // The remote name is copied only when the column is configured, so renaming an
-                // unchecked column is not stored.
+                // unchecked column, or a column of an unchecked table, is not stored.
                 Table tableToEdit = selectedServer.Tables.Where(i => i.Name == selectedViewTable.Name)
                     .FirstOrDefault();
+                if (tableToEdit == null) return;
                 Column columnToEdit = tableToEdit.Columns
                     .Where(i => i.Name == selectedColumn.Name)
                     .FirstOrDefault();
@@ -346,11 +352,12 @@ namespace EasySync
             scb.InitialCatalog = server.DBName;
             // An empty Port leaves the port off. For example IP "host", instance "SQLEXPRESS" and
             // port "1433" give "host\SQLEXPRESS,1433"; without a port this becomes
-            // "host\SQLEXPRESS".
+            // "host\SQLEXPRESS". An empty InstanceName (the default instance) leaves the \ off too.
+            string instance = server.InstanceName != "" ? "\\" + server.InstanceName : "";
             if (server.Port != "")
-                scb.DataSource = server.IP + "\\" + server.InstanceName + "," + server.Port;
+                scb.DataSource = server.IP + instance + "," + server.Port;
             else
-                scb.DataSource = server.IP + "\\" + server.InstanceName;
+                scb.DataSource = server.IP + instance;
             return scb.ToString();
         }
 
@@ -359,34 +366,42 @@ namespace EasySync
             Provider provider = new Provider();
             // The scope name must match the one configured in button1_Click.
             String scopeName = "Areas1";
-            foreach (var server in Servers)
+            // A failure here, such as a scope that main does not hold, is shown in a message box.
+            try
             {
-                CustomProvider prov = new CustomProvider(Sync.Library.Settings.ConnStringMain, scopeName, server.Tables, false);
-                SqlSyncProvider provRemote = provider.ConfigureSqlSyncProvider(CreateConnectionString(server), scopeName);
+                foreach (var server in Servers)
+                {
+                    CustomProvider prov = new CustomProvider(Sync.Library.Settings.ConnStringMain, scopeName, server.Tables, false);
+                    SqlSyncProvider provRemote = provider.ConfigureSqlSyncProvider(CreateConnectionString(server), scopeName);
 
-                SyncOrchestrator sync = new SyncOrchestrator();
-                sync.LocalProvider = prov;
-                sync.RemoteProvider = provRemote;
-                // In Sync Framework, Download sends changes from the RemoteProvider to the
-                // LocalProvider only.
-                sync.Direction = SyncDirectionOrder.Download;
+                    SyncOrchestrator sync = new SyncOrchestrator();
+                    sync.LocalProvider = prov;
+                    sync.RemoteProvider = provRemote;
+                    // In Sync Framework, Download sends changes from the RemoteProvider to the
+                    // LocalProvider only.
+                    sync.Direction = SyncDirectionOrder.Download;
 
-                //Subscriptions
-                prov.ApplyChangeFailed += new EventHandler<DbApplyChangeFailedEventArgs>(prov_ApplyChangeFailed);
-                provRemote.ApplyChangeFailed += new EventHandler<DbApplyChangeFailedEventArgs>(prov_ApplyChangeFailed);
-                provRemote.SyncProgress += new EventHandler<DbSyncProgressEventArgs>(providerRemote_SyncProgress);
-                prov.SyncProgress += new EventHandler<DbSyncProgressEventArgs>(providerRemote_SyncProgress);
+                    //Subscriptions
+                    prov.ApplyChangeFailed += new EventHandler<DbApplyChangeFailedEventArgs>(prov_ApplyChangeFailed);
+                    provRemote.ApplyChangeFailed += new EventHandler<DbApplyChangeFailedEventArgs>(providerRemote_ApplyChangeFailed);
+                    provRemote.SyncProgress += new EventHandler<DbSyncProgressEventArgs>(providerRemote_SyncProgress);
+                    prov.SyncProgress += new EventHandler<DbSyncProgressEventArgs>(providerRemote_SyncProgress);
 
-                // Each server gets its own progress form and its own thread. The progressForm
-                // field keeps only the most recently created form, and the update handlers write
-                // to that one.
-                progressForm = new ProgressForm();
-                progressForm.Show();
+                    // Each server gets its own progress form and its own thread. The progressForm
+                    // field keeps only the most recently created form, and the update handlers write
+                    // to that one.
+                    progressForm = new ProgressForm();
+                    progressForm.Show();
 
-                //Start the sync
-                Thread myThread = new Thread(StartSync);
-                myThread.Start(sync);
+                    //Start the sync
+                    Thread myThread = new Thread(StartSync);
+                    myThread.Start(sync);
 
+                }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message);
             }
         }
 
@@ -397,7 +412,16 @@ namespace EasySync
             // thread with Invoke.
             sync.SessionProgress += new EventHandler<SyncStagedProgressEventArgs>(orchestrator_SessionProgress);
             sync.StateChanged += new EventHandler<SyncOrchestratorStateChangedEventArgs>(orchestrator_StateChanged);
-            SyncOperationStatistics syncStats = sync.Synchronize();
+            // Nothing catches an exception on this thread, so a failure is shown in the progress
+            // window instead of ending the program.
+            try
+            {
+                SyncOperationStatistics syncStats = sync.Synchronize();
+            }
+            catch (Exception ex)
+            {
+                this.Invoke(new UpdateProgressTextDelegate(this.UpdateProgressText), new object[] { "Sync Failed: " + ex.Message });
+            }
         }
 
         #region Event Handlers
@@ -456,7 +480,7 @@ namespace EasySync
         /// <summary>
         /// Puts the checks and remote names of one server's setup onto the shared tables and
         /// columns lists. Everything is reset first and then only the configured entries are
-        /// marked, so no checks carry over from the previous server.
+        /// marked, so no checks or remote names carry over from the previous server.
         /// </summary>
         private void LoadCheckedTables(Tables tables)
         {
@@ -464,12 +488,14 @@ namespace EasySync
             foreach (Table tableSelected in (Tables)gridTables.DataSource)
             {
                 tableSelected.Selected = false;
+                tableSelected.RemoteName = "";
             }
-            // Only the columns of the focused table are reset, because gridColumns is bound to
-            // that table's Columns. Non-nullable columns start checked.
-            foreach (Column columnSelected in (Columns)gridColumns.DataSource)
+            // The columns of every table are reset, not only those of the focused table that
+            // gridColumns shows. Non-nullable columns start checked.
+            foreach (Column columnSelected in ((Tables)gridTables.DataSource).SelectMany(i => i.Columns))
             {
                 columnSelected.Selected = columnSelected.IsNullable == false;
+                columnSelected.RemoteName = "";
             }
 
             // Every configured table and column name must exist in the local lists. A name with no

@@ -93,9 +93,12 @@ namespace Sync.Library
                     select i).FirstOrDefault();
 
                 // With no stored row, the fields keep their defaults: ID 0 and empty Xml and
-                // Description.
+                // Description, and the object is marked new again, so a later save inserts.
                 if (result == null)
+                {
+                    MarkNew();
                     return;
+                }
 
                 this.iD = result.ID;
                 this.xml = result.XML;
