@@ -31,7 +31,7 @@ public class EasySyncTests
     }
 
     [Fact]
-    public void E1_open_shows_saved_servers_tables_and_the_first_servers_ticks()
+    public void Open_shows_saved_servers_tables_and_the_first_servers_ticks()
     {
         TwoServers();
         using (SyncForm form = Ui.Open(new SyncForm()))
@@ -46,7 +46,7 @@ public class EasySyncTests
     }
 
     [Fact]
-    public void E2_selecting_a_server_shows_its_ticks_and_remote_names()
+    public void Selecting_a_server_shows_its_ticks_and_remote_names()
     {
         TwoServers();
         using (SyncForm form = Ui.Open(new SyncForm()))
@@ -66,7 +66,7 @@ public class EasySyncTests
     }
 
     [Fact]
-    public void E3_ticks_and_remote_names_change_the_selected_servers_setup()
+    public void Ticks_and_remote_names_change_the_selected_servers_setup()
     {
         SaveXml("<Server Description=\"Only\" " + Remote + "><Tables /></Server>");
         using (SyncForm form = Ui.Open(new SyncForm()))
@@ -91,7 +91,7 @@ public class EasySyncTests
     }
 
     [Fact]
-    public void E4_save_inserts_once_then_updates_and_the_setup_comes_back()
+    public void Save_inserts_once_then_updates_and_the_setup_comes_back()
     {
         using (SyncForm form = Ui.Open(new SyncForm()))
         {
@@ -113,7 +113,7 @@ public class EasySyncTests
     }
 
     [Fact]
-    public void E5_add_server_adds_on_OK_and_nothing_on_Cancel()
+    public void Add_server_adds_on_OK_and_nothing_on_Cancel()
     {
         using (SyncForm form = Ui.Open(new SyncForm()))
         {
@@ -126,7 +126,7 @@ public class EasySyncTests
     }
 
     [Fact]
-    public void E6_del_server_removes_the_selected_server_and_its_ticks()
+    public void Del_server_removes_the_selected_server_and_its_ticks()
     {
         TwoServers();
         using (SyncForm form = Ui.Open(new SyncForm()))
@@ -148,7 +148,7 @@ public class EasySyncTests
     }
 
     [Fact]
-    public void E7_configure_server_provisions_main_under_local_names_and_the_server_under_remote_names()
+    public void Configure_server_provisions_main_under_local_names_and_the_server_under_remote_names()
     {
         RemoteItemsServer();
         using (SyncForm form = Ui.Open(new SyncForm()))
@@ -162,7 +162,7 @@ public class EasySyncTests
     }
 
     [Fact]
-    public void E8_sync_downloads_each_servers_rows_into_main_and_shows_the_progress()
+    public void Sync_downloads_each_servers_rows_into_main_and_shows_the_progress()
     {
         RemoteItemsServer();
         Db.ItemsProcedures();

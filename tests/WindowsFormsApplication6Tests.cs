@@ -31,7 +31,7 @@ public class WindowsFormsApplication6Tests
     }
 
     [Fact]
-    public void W1_open_shows_servers_tables_recorded_ticks_and_the_selected_tables_columns()
+    public void Open_shows_servers_tables_recorded_ticks_and_the_selected_tables_columns()
     {
         Db.Items("syncmain", "items", "");
         Db.Items("syncmain", "parts", "");
@@ -53,7 +53,7 @@ public class WindowsFormsApplication6Tests
     }
 
     [Fact]
-    public void W2_add_server_adds_on_OK_and_nothing_on_Cancel()
+    public void Add_server_adds_on_OK_and_nothing_on_Cancel()
     {
         using (Form1 form = Ui.Open(new Form1()))
         {
@@ -66,7 +66,7 @@ public class WindowsFormsApplication6Tests
     }
 
     [Fact]
-    public void W3_save_keeps_added_servers_for_the_next_start()
+    public void Save_keeps_added_servers_for_the_next_start()
     {
         using (Form1 form = Ui.Open(new Form1()))
         {
@@ -97,7 +97,7 @@ public class WindowsFormsApplication6Tests
     }
 
     [Fact]
-    public void W4_configure_server_provisions_both_databases_and_merges_their_rows()
+    public void Configure_server_provisions_both_databases_and_merges_their_rows()
     {
         Db.Items("syncmain", "items", "(1, 'one', 'main'), (2, 'two', NULL)");
         Db.Items("syncremote", "items", "(3, 'three', 'remote')");
@@ -112,7 +112,7 @@ public class WindowsFormsApplication6Tests
     }
 
     [Fact]
-    public void W4_configure_again_replaces_the_scope_with_the_new_ticks()
+    public void Configure_again_replaces_the_scope_with_the_new_ticks()
     {
         Db.Items("syncmain", "items", "");
         Db.Items("syncremote", "items", "");
@@ -133,7 +133,7 @@ public class WindowsFormsApplication6Tests
     }
 
     [Fact]
-    public void W4_configure_server_shows_errors_in_a_message_box()
+    public void Configure_server_shows_errors_in_a_message_box()
     {
         Db.Items("syncmain", "items", "");
         Settings.ConnStringRemote = Db.Remote.Replace("syncremote", "nosuchdatabase");
@@ -142,7 +142,7 @@ public class WindowsFormsApplication6Tests
     }
 
     [Fact]
-    public void W5_sync_merges_the_first_servers_recorded_tables_through_the_databases_procedures()
+    public void Sync_merges_the_first_servers_recorded_tables_through_the_databases_procedures()
     {
         Db.Items("syncmain", "items", "(1, 'one', 'main')");
         Db.Items("syncremote", "items", "(2, 'two', 'remote')");
@@ -166,7 +166,7 @@ public class WindowsFormsApplication6Tests
     }
 
     [Fact]
-    public void W5_sync_with_no_saved_server_shows_a_message_box()
+    public void Sync_with_no_saved_server_shows_a_message_box()
     {
         using (Form1 form = Ui.Open(new Form1()))
             Assert.True(Ui.ClickAnswering(form, "btnSync", d => d.Close()));
