@@ -25,7 +25,7 @@ namespace EasySync
             ScopeName = scopeName;
             // The scope configuration must be loaded before the adapters are built, because
             // CreateAdapter reads _configuration for each table's columns and keys.
-            LoadScopeCongif(sqlConnString, scopeName);
+            LoadScopeConfig(sqlConnString, scopeName);
             foreach (var table in tables)
             {
                 SyncAdapters.Add(CreateAdapter(table, isRemote));
@@ -63,8 +63,7 @@ namespace EasySync
             " or scope_cleanup_timestamp <  @sync_scope_cleanup_timestamp); SET @sync_row_count = @@rowcount";
             command.Parameters.Add("@sync_scope_cleanup_timestamp", SqlDbType.BigInt);
             command.Parameters.Add("@sync_scope_name", SqlDbType.NVarChar, 100);
-            SqlParameter p1 = command.Parameters.Add("@sync_row_count", SqlDbType.Int);
-            p1.Direction = ParameterDirection.Output;
+            command.Parameters.Add("@sync_row_count", SqlDbType.Int).Direction = ParameterDirection.Output;
             this.UpdateScopeCleanupTimestampCommand = command;
         }
         private void LoadUpdateScopeInfoCommand()
@@ -81,8 +80,7 @@ namespace EasySync
             command.Parameters.Add("@sync_check_concurrency", SqlDbType.Int);
             command.Parameters.Add("@sync_scope_id", SqlDbType.UniqueIdentifier);
             command.Parameters.Add("@sync_scope_timestamp", SqlDbType.BigInt);
-            SqlParameter p2 = command.Parameters.Add("@sync_row_count", SqlDbType.Int);
-            p2.Direction = ParameterDirection.Output;
+            command.Parameters.Add("@sync_row_count", SqlDbType.Int).Direction = ParameterDirection.Output;
             this.UpdateScopeInfoCommand = command;
         }
 
@@ -129,7 +127,7 @@ namespace EasySync
             this.SelectTableMaxTimestampsCommand = command;
         }
 
-        private void LoadScopeCongif(string sqlConnString, string scopeName)
+        private void LoadScopeConfig(string sqlConnString, string scopeName)
         {
             // This is a separate connection, opened and closed here only to read the
             // configuration. The provider's Connection property is not opened here.
@@ -244,8 +242,7 @@ namespace EasySync
             SqlCommand command = new SqlCommand();
             command.CommandType = CommandType.StoredProcedure;
             // NOTE: The correct owner name for stored procedures is *required*. The other parts (such as table names) are optional
-            string storedProcedure = "[dbo]." + adapter.TableName.Trim('[', ']') + "_insert";
-            command.CommandText = storedProcedure;
+            command.CommandText = "[dbo]." + adapter.TableName.Trim('[', ']') + "_insert";
 
             // Every configured column becomes a parameter whose source column is its unquoted
             // name, so each value is taken from that column of the row being applied.
@@ -258,8 +255,7 @@ namespace EasySync
             }
             // The procedure reports the rows it affected here, and the sync runtime reads the
             // count to tell whether the row was applied.
-            SqlParameter p = command.Parameters.Add("@sync_row_count", SqlDbType.Int);
-            p.Direction = ParameterDirection.Output;
+            command.Parameters.Add("@sync_row_count", SqlDbType.Int).Direction = ParameterDirection.Output;
             return command;
         }
 
@@ -269,8 +265,7 @@ namespace EasySync
             command.CommandType = CommandType.StoredProcedure;
 
             // NOTE: The correct owner name for stored procedures is *required*. The other parts (such as table names) are optional
-            string storedProcedure = "[dbo]." + adapter.TableName.Trim('[', ']') + "_selectchanges";
-            command.CommandText = storedProcedure;
+            command.CommandText = "[dbo]." + adapter.TableName.Trim('[', ']') + "_selectchanges";
             // Change enumeration takes no key columns; it selects the changes newer than
             // @sync_min_timestamp for this scope.
             command.Parameters.Add("@sync_min_timestamp", SqlDbType.BigInt);
@@ -286,8 +281,7 @@ namespace EasySync
             command.CommandType = CommandType.StoredProcedure;
 
             // NOTE: The correct owner name for stored procedures is *required*. The other parts (such as table names) are optional
-            string storedProcedure = "[dbo]." + adapter.TableName.Trim('[', ']') + "_update";
-            command.CommandText = storedProcedure;
+            command.CommandText = "[dbo]." + adapter.TableName.Trim('[', ']') + "_update";
 
             foreach (DbSyncColumnDescription column in adapter.Columns)
             {
@@ -300,8 +294,7 @@ namespace EasySync
             // can decide whether to overwrite a row changed after that timestamp.
             command.Parameters.Add("@sync_force_write", SqlDbType.Int);
             command.Parameters.Add("@sync_min_timestamp", SqlDbType.BigInt);
-            SqlParameter p = command.Parameters.Add("@sync_row_count", SqlDbType.Int);
-            p.Direction = ParameterDirection.Output;
+            command.Parameters.Add("@sync_row_count", SqlDbType.Int).Direction = ParameterDirection.Output;
             return command;
         }
 
@@ -312,8 +305,7 @@ namespace EasySync
             command.CommandType = CommandType.StoredProcedure;
 
             // NOTE: The correct owner name for stored procedures is *required*. The other parts (such as table names) are optional
-            string storedProcedure = "[dbo]." + adapter.TableName.Trim('[', ']') + "_delete";
-            command.CommandText = storedProcedure;
+            command.CommandText = "[dbo]." + adapter.TableName.Trim('[', ']') + "_delete";
 
             // NOTE: For a delete action, typically you need to send only the key for a delete action
             foreach (DbSyncColumnDescription column in primaryKeys)
@@ -326,8 +318,7 @@ namespace EasySync
 
             command.Parameters.Add("@sync_force_write", SqlDbType.Int);
             command.Parameters.Add("@sync_min_timestamp", SqlDbType.BigInt);
-            SqlParameter p = command.Parameters.Add("@sync_row_count", SqlDbType.Int);
-            p.Direction = ParameterDirection.Output;
+            command.Parameters.Add("@sync_row_count", SqlDbType.Int).Direction = ParameterDirection.Output;
             return command;
         }
 
@@ -338,8 +329,7 @@ namespace EasySync
             command.CommandType = CommandType.StoredProcedure;
 
             // NOTE: The correct owner name for stored procedures is *required*. The other parts (such as table names) are optional
-            string storedProcedure = "[dbo]." + adapter.TableName.Trim('[', ']') + "_selectrow";
-            command.CommandText = storedProcedure;
+            command.CommandText = "[dbo]." + adapter.TableName.Trim('[', ']') + "_selectrow";
 
             // NOTE: For a select action, typically you need to send only the key for a select action
             foreach (DbSyncColumnDescription column in primaryKeys)
@@ -362,8 +352,7 @@ namespace EasySync
             command.CommandType = CommandType.StoredProcedure;
 
             // NOTE: The correct owner name for stored procedures is *required*. The other parts (such as table names) are optional
-            string storedProcedure = "[dbo]." + adapter.TableName.Trim('[', ']') + "_insertmetadata";
-            command.CommandText = storedProcedure;
+            command.CommandText = "[dbo]." + adapter.TableName.Trim('[', ']') + "_insertmetadata";
 
             // Metadata commands write to the tracking data by key and carry the create and update
             // peer keys and timestamps.
@@ -383,8 +372,7 @@ namespace EasySync
             command.Parameters.Add("@sync_update_peer_timestamp", SqlDbType.BigInt);
             command.Parameters.Add("@sync_check_concurrency", SqlDbType.Int);
             command.Parameters.Add("@sync_row_timestamp", SqlDbType.BigInt);
-            SqlParameter p = command.Parameters.Add("@sync_row_count", SqlDbType.Int);
-            p.Direction = ParameterDirection.Output;
+            command.Parameters.Add("@sync_row_count", SqlDbType.Int).Direction = ParameterDirection.Output;
             return command;
         }
 
@@ -395,8 +383,7 @@ namespace EasySync
             command.CommandType = CommandType.StoredProcedure;
 
             // NOTE: The correct owner name for stored procedures is *required*. The other parts (such as table names) are optional
-            string storedProcedure = "[dbo]." + adapter.TableName.Trim('[', ']') + "_updatemetadata";
-            command.CommandText = storedProcedure;
+            command.CommandText = "[dbo]." + adapter.TableName.Trim('[', ']') + "_updatemetadata";
 
             foreach (DbSyncColumnDescription column in primaryKeys)
             {
@@ -414,8 +401,7 @@ namespace EasySync
             command.Parameters.Add("@sync_update_peer_timestamp", SqlDbType.BigInt);
             command.Parameters.Add("@sync_check_concurrency", SqlDbType.Int);
             command.Parameters.Add("@sync_row_timestamp", SqlDbType.BigInt);
-            SqlParameter p = command.Parameters.Add("@sync_row_count", SqlDbType.Int);
-            p.Direction = ParameterDirection.Output;
+            command.Parameters.Add("@sync_row_count", SqlDbType.Int).Direction = ParameterDirection.Output;
             return command;
         }
 
@@ -426,8 +412,7 @@ namespace EasySync
             command.CommandType = CommandType.StoredProcedure;
 
             // NOTE: The correct owner name for stored procedures is *required*. The other parts (such as table names) are optional
-            string storedProcedure = "[dbo]." + adapter.TableName.Trim('[', ']') + "_deletemetadata";
-            command.CommandText = storedProcedure;
+            command.CommandText = "[dbo]." + adapter.TableName.Trim('[', ']') + "_deletemetadata";
 
             // NOTE: For a delete action, typically you need to send only the key for a delete action
             foreach (DbSyncColumnDescription column in primaryKeys)
@@ -441,8 +426,7 @@ namespace EasySync
             // @sync_check_concurrency set, the row timestamp must still match.
             command.Parameters.Add("@sync_check_concurrency", SqlDbType.Int);
             command.Parameters.Add("@sync_row_timestamp", SqlDbType.BigInt);
-            SqlParameter p = command.Parameters.Add("@sync_row_count", SqlDbType.Int);
-            p.Direction = ParameterDirection.Output;
+            command.Parameters.Add("@sync_row_count", SqlDbType.Int).Direction = ParameterDirection.Output;
 
             return command;
         }

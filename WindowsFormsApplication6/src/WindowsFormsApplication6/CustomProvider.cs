@@ -31,15 +31,14 @@ namespace WindowsFormsApplication6
             this.ScopeName = scopeName;
 
             //  Load scope configuration.
-            this.LoadScopeCongif(scopeName);
+            this.LoadScopeConfig(scopeName);
 
 
-            // Adapters are built only after LoadScopeCongif because CreateAdapter reads
+            // Adapters are built only after LoadScopeConfig because CreateAdapter reads
             // _configuration. Each table passed in needs a matching entry in that configuration.
             foreach (SyncTable table in tables)
             {
-                var adapter = this.CreateAdapter(table);
-                this.SyncAdapters.Add(adapter);
+                this.SyncAdapters.Add(this.CreateAdapter(table));
             }
 
             // Scope-level commands that all table adapters share.
@@ -159,7 +158,7 @@ namespace WindowsFormsApplication6
         /// Loads a scope configuration from a blob in the scope_config table.
         /// </summary>
         /// <param name="scopeName"></param>
-        private void LoadScopeCongif(string scopeName)
+        private void LoadScopeConfig(string scopeName)
         {
             // Uses its own short-lived connection, separate from this.Connection. If no scope row
             // matches, _configuration is left unset.
@@ -181,14 +180,14 @@ namespace WindowsFormsApplication6
 
                 selectConfigCMD.Parameters.AddWithValue("@ScopeName", scopeName);
 
-                using (var ms = selectConfigCMD.ExecuteReader())
+                using (var reader = selectConfigCMD.ExecuteReader())
                 {
                     // deserialize the config info into the _configuration obj
-                    if (ms.Read())
+                    if (reader.Read())
                     {
                         // config_data must hold the configuration as XML text that XmlSerializer
                         // can read into SqlSyncProviderScopeConfiguration.
-                        System.IO.StringReader strreader = new System.IO.StringReader(ms.GetString(0));
+                        System.IO.StringReader strreader = new System.IO.StringReader(reader.GetString(0));
                         System.Xml.Serialization.XmlSerializer serializer = new System.Xml.Serialization.XmlSerializer(typeof(SqlSyncProviderScopeConfiguration));
 
                         _configuration = (SqlSyncProviderScopeConfiguration)serializer.Deserialize(strreader);
@@ -205,8 +204,6 @@ namespace WindowsFormsApplication6
         /// <returns>DbSyncAdapter for the specified table</returns>
         private DbSyncAdapter CreateAdapter(SyncTable table)
         {
-           
-            string tableName = table.TableName;
             // The adapter pairs the local table name with RemoteTableName, and each column mapping
             // pairs a local with a remote column name.
             var mappedTable = new DbSyncAdapter(table.TableName, table.RemoteTableName);
@@ -217,7 +214,7 @@ namespace WindowsFormsApplication6
                 mappedTable.ColumnMappings.Add(col);
             }
             // The configuration is looked up by the local table name, not the remote one.
-            var adapter = GetAdapter(_configuration.AdapterConfigurations, tableName);
+            var adapter = GetAdapter(_configuration.AdapterConfigurations, table.TableName);
 
             // Only the first key column is used, so a composite key contributes a single row-id
             // column.
@@ -243,8 +240,7 @@ namespace WindowsFormsApplication6
         private DbSyncColumnDescription GetPrimaryKey(System.Collections.ObjectModel.Collection<DbSyncColumnDescription> columns)
         {
             // Returns null when no column is marked as key.
-            var pr = columns.Where(i => i.IsPrimaryKey).FirstOrDefault();
-            return pr;
+            return columns.Where(i => i.IsPrimaryKey).FirstOrDefault();
         }
 
         /// <summary>
@@ -277,8 +273,7 @@ namespace WindowsFormsApplication6
             // Every procedure name drops the brackets around the configured name and adds a
             // suffix. For example, "[Orders]" becomes "[dbo].Orders_insert". The same rule gives
             // _update, _delete, _selectchanges, _selectrow and the metadata procedures.
-            var commandName = "[dbo]." + adapter.TableName.Trim(new char[] { '[', ']' }) + "_insert";
-            command.CommandText = commandName;
+            command.CommandText = "[dbo]." + adapter.TableName.Trim(new char[] { '[', ']' }) + "_insert";
 
             foreach (DbSyncColumnDescription clientColumn in adapter.Columns)
             {
@@ -302,8 +297,7 @@ namespace WindowsFormsApplication6
             var command = new SqlCommand();
             command.CommandType = CommandType.StoredProcedure;
 
-            var commandName = "[dbo]." + adapter.TableName.Trim(new char[] { '[', ']' }) + "_selectchanges";
-            command.CommandText = commandName;
+            command.CommandText = "[dbo]." + adapter.TableName.Trim(new char[] { '[', ']' }) + "_selectchanges";
 
             // Takes no column parameters; the procedure returns the changed rows itself, and the
             // runtime supplies these scope and timestamp values.
@@ -324,8 +318,7 @@ namespace WindowsFormsApplication6
             var command = new SqlCommand();
             command.CommandType = CommandType.StoredProcedure;
 
-            var commandName = "[dbo]." + adapter.TableName.Trim(new char[] { '[', ']' }) + "_update";
-            command.CommandText = commandName;
+            command.CommandText = "[dbo]." + adapter.TableName.Trim(new char[] { '[', ']' }) + "_update";
 
             foreach (DbSyncColumnDescription clientColumn in adapter.Columns)
             {
@@ -350,8 +343,7 @@ namespace WindowsFormsApplication6
             var command = new SqlCommand();
             command.CommandType = CommandType.StoredProcedure;
 
-            var commandName = "[dbo]." + adapter.TableName.Trim(new char[] { '[', ']' }) + "_delete";
-            command.CommandText = commandName;
+            command.CommandText = "[dbo]." + adapter.TableName.Trim(new char[] { '[', ']' }) + "_delete";
 
             // Only the key column identifies the row to delete; no other column values are sent.
             command.Parameters.Add(primaryKey.ParameterName, GetColumnType(primaryKey), GetColumnSize(primaryKey), primaryKey.UnquotedName);
@@ -372,8 +364,7 @@ namespace WindowsFormsApplication6
             var command = new SqlCommand();
             command.CommandType = CommandType.StoredProcedure;
 
-            var commandName = "[dbo]." + adapter.TableName.Trim(new char[] { '[', ']' }) + "_selectrow";
-            command.CommandText = commandName;
+            command.CommandText = "[dbo]." + adapter.TableName.Trim(new char[] { '[', ']' }) + "_selectrow";
 
             command.Parameters.Add("@" + primaryKey.ParameterName, GetColumnType(primaryKey), GetColumnSize(primaryKey), primaryKey.UnquotedName);
             command.Parameters.Add("@sync_scope_local_id", SqlDbType.Int);
@@ -392,8 +383,7 @@ namespace WindowsFormsApplication6
             var command = new SqlCommand();
             command.CommandType = CommandType.StoredProcedure;
 
-            var commandName = "[dbo]." + adapter.TableName.Trim(new char[] { '[', ']' }) + "_insertmetadata";
-            command.CommandText = commandName;
+            command.CommandText = "[dbo]." + adapter.TableName.Trim(new char[] { '[', ']' }) + "_insertmetadata";
 
             // Metadata procedures take the key plus the peer keys and timestamps the runtime fills
             // for each row; no data columns are passed.
@@ -424,8 +414,7 @@ namespace WindowsFormsApplication6
             var command = new SqlCommand();
             command.CommandType = CommandType.StoredProcedure;
 
-            var commandName = "[dbo]." + adapter.TableName.Trim(new char[] { '[', ']' }) + "_updatemetadata";
-            command.CommandText = commandName;
+            command.CommandText = "[dbo]." + adapter.TableName.Trim(new char[] { '[', ']' }) + "_updatemetadata";
             // Same parameter set as the insert-metadata command, so both procedures must accept
             // identical parameters.
             command.Parameters.Add("@" + primaryKey.ParameterName, GetColumnType(primaryKey), GetColumnSize(primaryKey), primaryKey.UnquotedName);
@@ -455,8 +444,7 @@ namespace WindowsFormsApplication6
             var command = new SqlCommand();
             command.CommandType = CommandType.StoredProcedure;
 
-            var commandName = "[dbo]." + adapter.TableName.Trim(new char[] { '[', ']' }) + "_deletemetadata";
-            command.CommandText = commandName;
+            command.CommandText = "[dbo]." + adapter.TableName.Trim(new char[] { '[', ']' }) + "_deletemetadata";
 
             // Deleting metadata needs only the key, the concurrency flag and the row timestamp.
             command.Parameters.Add("@" + primaryKey.ParameterName, GetColumnType(primaryKey), GetColumnSize(primaryKey), primaryKey.UnquotedName);
