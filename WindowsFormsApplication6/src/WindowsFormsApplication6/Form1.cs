@@ -31,68 +31,68 @@ namespace WindowsFormsApplication6
                 SyncServers servers = SyncServers.GetSyncServers();
 
                 // The servers grid shows only each server's Description.
-                GridColumn col = new GridColumn();
-                col.Visible = true;
-                col.VisibleIndex = 0;
-                col.Width = 40;
-                col.FieldName = "Description";
-                col.Name = "colServerName";
-                viewServers.Columns.Add(col);
+                GridColumn colServerName = new GridColumn();
+                colServerName.Visible = true;
+                colServerName.VisibleIndex = 0;
+                colServerName.Width = 40;
+                colServerName.FieldName = "Description";
+                colServerName.Name = "colServerName";
+                viewServers.Columns.Add(colServerName);
                 gridServers.DataSource = servers;
 
                 // The tables grid and the columns grid share one layout: the Selected tick at
                 // index 0, Name at 1 and RemoteName at 2.
-                GridColumn col2 = new GridColumn();
-                col2.Visible = true;
-                col2.VisibleIndex = 0;
-                col2.Width = 40;
-                col2.FieldName = "Selected";
-                col2.Name = "colSelected";
-                viewTables.Columns.Add(col2);
+                GridColumn colSelected = new GridColumn();
+                colSelected.Visible = true;
+                colSelected.VisibleIndex = 0;
+                colSelected.Width = 40;
+                colSelected.FieldName = "Selected";
+                colSelected.Name = "colSelected";
+                viewTables.Columns.Add(colSelected);
 
-                GridColumn col3 = new GridColumn();
-                col3.Visible = true;
-                col3.VisibleIndex = 1;
-                col3.Width = 120;
-                col3.FieldName = "Name";
-                col3.Name = "colName";
-                viewTables.Columns.Add(col3);
+                GridColumn colName = new GridColumn();
+                colName.Visible = true;
+                colName.VisibleIndex = 1;
+                colName.Width = 120;
+                colName.FieldName = "Name";
+                colName.Name = "colName";
+                viewTables.Columns.Add(colName);
 
-                GridColumn col4 = new GridColumn();
-                col4.Visible = true;
-                col4.VisibleIndex = 2;
-                col4.Width = 120;
-                col4.FieldName = "RemoteName";
-                col4.Name = "colRemoteName";
-                viewTables.Columns.Add(col4);
+                GridColumn colRemoteName = new GridColumn();
+                colRemoteName.Visible = true;
+                colRemoteName.VisibleIndex = 2;
+                colRemoteName.Width = 120;
+                colRemoteName.FieldName = "RemoteName";
+                colRemoteName.Name = "colRemoteName";
+                viewTables.Columns.Add(colRemoteName);
 
                 gridTables.DataSource = Tables.GetTables();
 
                 // Each assignment makes a new GridColumn, so the columns already added to
                 // viewTables are left alone.
-                col2 = new GridColumn();
-                col2.Visible = true;
-                col2.VisibleIndex = 0;
-                col2.Width = 40;
-                col2.FieldName = "Selected";
-                col2.Name = "colSelected";
-                viewColumns.Columns.Add(col2);
+                colSelected = new GridColumn();
+                colSelected.Visible = true;
+                colSelected.VisibleIndex = 0;
+                colSelected.Width = 40;
+                colSelected.FieldName = "Selected";
+                colSelected.Name = "colSelected";
+                viewColumns.Columns.Add(colSelected);
 
-                col3 = new GridColumn();
-                col3.Visible = true;
-                col3.VisibleIndex = 1;
-                col3.Width = 120;
-                col3.FieldName = "Name";
-                col3.Name = "colName";
-                viewColumns.Columns.Add(col3);
+                colName = new GridColumn();
+                colName.Visible = true;
+                colName.VisibleIndex = 1;
+                colName.Width = 120;
+                colName.FieldName = "Name";
+                colName.Name = "colName";
+                viewColumns.Columns.Add(colName);
 
-                col4 = new GridColumn();
-                col4.Visible = true;
-                col4.VisibleIndex = 2;
-                col4.Width = 120;
-                col4.FieldName = "RemoteName";
-                col4.Name = "colRemoteName";
-                viewColumns.Columns.Add(col4);
+                colRemoteName = new GridColumn();
+                colRemoteName.Visible = true;
+                colRemoteName.VisibleIndex = 2;
+                colRemoteName.Width = 120;
+                colRemoteName.FieldName = "RemoteName";
+                colRemoteName.Name = "colRemoteName";
+                viewColumns.Columns.Add(colRemoteName);
 
                 // Binds gridColumns to the Columns property of the current item of the tables
                 // list, through the form's BindingContext, so the columns grid follows the current

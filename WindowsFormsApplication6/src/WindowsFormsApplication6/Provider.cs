@@ -54,16 +54,16 @@ namespace WindowsFormsApplication6
             //if doesn't exist the create it
             if (!subConfig.ScopeExists(scopeName, cn))
             {
-                DbSyncScopeDescription tableDesc = new DbSyncScopeDescription(scopeName);
+                DbSyncScopeDescription scopeDesc = new DbSyncScopeDescription(scopeName);
                 foreach (Table table in TablesToSync)
                 {
                     //add columns
                     List<string> syncTableColumns = table.Columns.Where(i => i.Selected == true).Select(i => i.Name).ToList();
                     // Only the ticked columns of each table go into the description.
-                    DbSyncTableDescription articleDesc = SqlSyncDescriptionBuilder.GetDescriptionForTable(table.Name, new System.Collections.ObjectModel.Collection<string>(syncTableColumns), cn);
-                    tableDesc.Tables.Add(articleDesc);
+                    DbSyncTableDescription tableDesc = SqlSyncDescriptionBuilder.GetDescriptionForTable(table.Name, new System.Collections.ObjectModel.Collection<string>(syncTableColumns), cn);
+                    scopeDesc.Tables.Add(tableDesc);
                 }
-                subConfig.PopulateFromScopeDescription(tableDesc);
+                subConfig.PopulateFromScopeDescription(scopeDesc);
 
                 // With these options, existing tables are reused and Apply makes again the
                 // procedures, triggers and tracking tables that RemoveScope dropped.
@@ -109,10 +109,10 @@ namespace WindowsFormsApplication6
         private void RemoveScope(SqlConnection Conn, string scopeName,
             string prefix)
         {
-            SqlCommand cmd;
-            SqlCommand cmd2;
-            SqlCommand cmd3;
-            SqlCommand cmd4;
+            SqlCommand cmdDropTrackingTable;
+            SqlCommand cmdDropTriggers;
+            SqlCommand cmdDropProcedures;
+            SqlCommand cmdSelectScope;
             SqlDataReader dr;
 
             Guid scopeConfigurationId;
@@ -127,12 +127,12 @@ namespace WindowsFormsApplication6
                     string tableName = table.Name.Replace("]", "]]");
                     string tableLiteral = tableName.Replace("'", "''");
 
-                    cmd = new SqlCommand(@"
+                    cmdDropTrackingTable = new SqlCommand(@"
       IF EXISTS (SELECT * FROM sys.objects WHERE object_id = OBJECT_ID(N'[dbo].[" + tableLiteral + @"_tracking]') AND type in (N'U'))
       DROP TABLE [dbo].[" + tableName + @"_tracking]", Conn);
-                    cmd.ExecuteNonQuery();
+                    cmdDropTrackingTable.ExecuteNonQuery();
 
-                    cmd2 = new SqlCommand(@"
+                    cmdDropTriggers = new SqlCommand(@"
       IF EXISTS (SELECT * FROM sys.triggers WHERE object_id = OBJECT_ID(N'[dbo].[" + tableLiteral + @"_delete_trigger]'))
       DROP TRIGGER [dbo].[" + tableName + @"_delete_trigger];
 
@@ -142,9 +142,9 @@ namespace WindowsFormsApplication6
       IF EXISTS (SELECT * FROM sys.triggers WHERE object_id = OBJECT_ID(N'[dbo].[" + tableLiteral + @"_update_trigger]'))
       DROP TRIGGER [dbo].[" + tableName + @"_update_trigger];
     ", Conn);
-                    cmd2.ExecuteNonQuery();
+                    cmdDropTriggers.ExecuteNonQuery();
 
-                    cmd3 = new SqlCommand(@"
+                    cmdDropProcedures = new SqlCommand(@"
       IF EXISTS (SELECT * FROM sys.objects WHERE object_id = OBJECT_ID(N'[dbo].[" + tableLiteral + @"_delete]') AND type in (N'P', N'PC'))
       DROP PROCEDURE [dbo].[" + tableName + @"_delete];
 
@@ -169,18 +169,18 @@ namespace WindowsFormsApplication6
       IF EXISTS (SELECT * FROM sys.objects WHERE object_id = OBJECT_ID(N'[dbo].[" + tableLiteral + @"_updatemetadata]') AND type in (N'P', N'PC'))
       DROP PROCEDURE [dbo].[" + tableName + @"_updatemetadata];
     ", Conn);
-                    cmd3.ExecuteNonQuery();
+                    cmdDropProcedures.ExecuteNonQuery();
 
                 }
 
 
             // The database name is bracket-escaped the same way. The scope name is passed as a
             // parameter, with null sent as DBNull.
-            cmd4 = new SqlCommand(@"
+            cmdSelectScope = new SqlCommand(@"
       USE [" + Conn.Database.Replace("]", "]]") + @"]
       SELECT scope_config_id FROM scope_info WHERE scope_name = @scopeName", Conn);
-            cmd4.Parameters.AddWithValue("@scopeName", (object)scopeName ?? DBNull.Value);
-            dr = cmd4.ExecuteReader();
+            cmdSelectScope.Parameters.AddWithValue("@scopeName", (object)scopeName ?? DBNull.Value);
+            dr = cmdSelectScope.ExecuteReader();
             // No row means no scope is recorded, and nothing is deleted. Only the first matching
             // row is used.
             if (dr.HasRows)
