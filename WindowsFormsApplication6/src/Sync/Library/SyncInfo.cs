@@ -80,7 +80,7 @@ namespace Sync.Library
                 // Only the first row is loaded; if the table holds none, fields keep their
                 // defaults and the object is marked new again, so a later save inserts a new row
                 // instead of updating.
-                DALRetail.SyncInfo q = ctx.DataContext.SyncInfos.Select(i => i).FirstOrDefault();
+                DALRetail.SyncInfo q = ctx.DataContext.SyncInfos.FirstOrDefault();
                 if (q == null)
                     MarkNew();
                 else

@@ -77,9 +77,9 @@ namespace Sync.Library
 
         public static Table GetTable(Csla.Data.SafeDataReader dr)
         {
-            Table n = new Table();
-            n.Fetch(dr);
-            return n;
+            Table table = new Table();
+            table.Fetch(dr);
+            return table;
         }
 
         /// <summary>

@@ -27,10 +27,10 @@ namespace Sync.Library
             // List-change events are off while loading so bound controls are not notified for
             // every row.
             this.RaiseListChangedEvents = false;
-            using (SqlConnection ctx = new SqlConnection(Settings.ConnStringMain))
+            using (SqlConnection cn = new SqlConnection(Settings.ConnStringMain))
             {
-                ctx.Open();
-                SqlCommand cmd = ctx.CreateCommand();
+                cn.Open();
+                SqlCommand cmd = cn.CreateCommand();
                 cmd.CommandType = CommandType.Text;
                 cmd.CommandText = 
                     @"SELECT object_id, name FROM sys.objects where type = N'U' ORDER BY name

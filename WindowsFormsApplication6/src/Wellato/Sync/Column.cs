@@ -58,9 +58,9 @@ namespace Wellato.Sync
 
         public static Column GetColumn(SafeDataReader dr)
         {
-            Column info = new Column();
-            info.Fetch(dr);
-            return info;
+            Column column = new Column();
+            column.Fetch(dr);
+            return column;
         }
 
         private void Fetch(SafeDataReader dr)

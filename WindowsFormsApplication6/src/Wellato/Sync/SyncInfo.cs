@@ -64,16 +64,12 @@ namespace Wellato.Sync
 
         public static SyncInfo NewSyncInfo()
         {
-            Criteria crit = new Criteria();
-            return DataPortal.Create<SyncInfo>(crit);
+            return DataPortal.Create<SyncInfo>(new Criteria());
         }
 
         public static SyncInfo GetSyncInfo()
         {
-            Criteria crit = new Criteria();
-
-            SyncInfo info = DataPortal.Fetch<SyncInfo>(crit);
-            return info;
+            return DataPortal.Fetch<SyncInfo>(new Criteria());
         }
         
 
@@ -83,7 +79,7 @@ namespace Wellato.Sync
             using (ContextManager<DALRetail.RetailDataContext> mgr = ContextManager<DALRetail.RetailDataContext>.GetManager(Settings.ConnStringMain, false))
             {
                 // Only the first stored row is used, as a single sync setup.
-                var info = mgr.DataContext.SyncInfos.Select(i => i).FirstOrDefault();
+                var info = mgr.DataContext.SyncInfos.FirstOrDefault();
 
                 // With no stored row, ID stays 0 and Xml and Description stay empty, and the object
                 // is marked new again, so a later save inserts the row.
@@ -110,7 +106,7 @@ namespace Wellato.Sync
                 // AddSyncInfo returns the new key through newID. A null result is stored as 0.
                 int? newID = 0;
                 mgr.DataContext.AddSyncInfo(xml, description, ref newID);
-                this.iD = (int)(newID == null ? 0 : newID);
+                this.iD = newID ?? 0;
                 this.MarkOld();
             }
         }

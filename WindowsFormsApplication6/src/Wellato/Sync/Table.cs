@@ -70,9 +70,9 @@ namespace Wellato.Sync
         /// </summary>
         public static Table GetTable(SafeDataReader dr)
         {
-            Table info = new Table();
-            info.Fetch(dr);
-            return info;
+            Table table = new Table();
+            table.Fetch(dr);
+            return table;
         }
 
         private void Fetch(SafeDataReader dr)

@@ -23,8 +23,7 @@ namespace Wellato.Sync
 
         public static Tables  GetTables()
         {
-            Criteria crit = new Criteria(); 
-            return DataPortal.Fetch<Tables>(crit);
+            return DataPortal.Fetch<Tables>(new Criteria());
         }
 
         protected override void DataPortal_Fetch(object criteria)
