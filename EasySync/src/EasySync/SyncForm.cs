@@ -416,7 +416,7 @@ namespace EasySync
             // window instead of ending the program.
             try
             {
-                SyncOperationStatistics syncStats = sync.Synchronize();
+                sync.Synchronize();
             }
             catch (Exception ex)
             {
@@ -429,7 +429,7 @@ namespace EasySync
         void orchestrator_SessionProgress(object sender, SyncStagedProgressEventArgs e)
         {
             // For example CompletedWork 30 of TotalWork 120 gives 0.25, which is shown as 25.
-            double percent = (double)e.CompletedWork / (double)e.TotalWork;
+            double percent = (double)e.CompletedWork / e.TotalWork;
             int pctDone = (int)(percent * 100);
             // Invoke waits for the UI thread, so the sync thread pauses until the progress bar has
             // been updated.
@@ -465,7 +465,7 @@ namespace EasySync
         {
             // Each call is a separate blocking Invoke, and each adds one status line in this
             // order.
-            this.Invoke(new UpdateProgressTextDelegate(this.UpdateProgressText), new object[] { "Table : " + e.TableProgress.TableName.ToString() });
+            this.Invoke(new UpdateProgressTextDelegate(this.UpdateProgressText), new object[] { "Table : " + e.TableProgress.TableName });
             this.Invoke(new UpdateProgressTextDelegate(this.UpdateProgressText), new object[] { "Change Applied : " + e.TableProgress.ChangesApplied.ToString() });
             this.Invoke(new UpdateProgressTextDelegate(this.UpdateProgressText), new object[] { "Inserts Applied : " + e.TableProgress.Inserts.ToString() });
             this.Invoke(new UpdateProgressTextDelegate(this.UpdateProgressText), new object[] { "Updates Applied : " + e.TableProgress.Updates.ToString() });
@@ -506,8 +506,7 @@ namespace EasySync
                 Table tableToEdit = ((Tables)gridTables.DataSource).Where(i => i.Name == table.Name).FirstOrDefault();
                 tableToEdit.Selected = true;
                 tableToEdit.RemoteName = table.RemoteName;
-                Columns configureColumns = table.Columns;
-                foreach (Column column in configureColumns)
+                foreach (Column column in table.Columns)
                 {
                     //Check and Edit Columns
                     Column changeColumn = tableToEdit.Columns.Where(i => i.Name == column.Name).FirstOrDefault();
@@ -533,29 +532,19 @@ namespace EasySync
             foreach (Server server in Servers)
             {
                 XElement serverElement = new XElement("Server");
-                var A1 = new XAttribute("Description", server.Description);
-                var A2 = new XAttribute("IP", server.IP);
-                var A3 = new XAttribute("Port", server.Port);
-                var A4 = new XAttribute("InstanceName", server.InstanceName);
-                var A5 = new XAttribute("UserID", server.UserID);
-                var A6 = new XAttribute("Password", server.Password);
-                var A7 = new XAttribute("DBName", server.DBName);
-
-                serverElement.Add(A1);
-                serverElement.Add(A2);
-                serverElement.Add(A3);
-                serverElement.Add(A4);
-                serverElement.Add(A5);
-                serverElement.Add(A6);
-                serverElement.Add(A7);
+                serverElement.Add(new XAttribute("Description", server.Description));
+                serverElement.Add(new XAttribute("IP", server.IP));
+                serverElement.Add(new XAttribute("Port", server.Port));
+                serverElement.Add(new XAttribute("InstanceName", server.InstanceName));
+                serverElement.Add(new XAttribute("UserID", server.UserID));
+                serverElement.Add(new XAttribute("Password", server.Password));
+                serverElement.Add(new XAttribute("DBName", server.DBName));
                 serverElement.Add(new XElement("Tables"));
                 foreach (Table table in server.Tables)
                 {
                     XElement tableElement = new XElement("Table");
-                    XAttribute TA1 = new XAttribute("Name", table.Name);
-                    XAttribute TA2 = new XAttribute("RemoteName", table.RemoteName);
-                    tableElement.Add(TA1);
-                    tableElement.Add(TA2);
+                    tableElement.Add(new XAttribute("Name", table.Name));
+                    tableElement.Add(new XAttribute("RemoteName", table.RemoteName));
                     foreach (Column column in table.Columns)
                     {
                         // Only columns flagged Selected are written. Unchecked columns leave no
@@ -564,10 +553,8 @@ namespace EasySync
                             continue;
 
                         XElement columnElement = new XElement("Column");
-                        XAttribute CA1 = new XAttribute("Name", column.Name);
-                        XAttribute CA2 = new XAttribute("RemoteName", column.RemoteName);
-                        columnElement.Add(CA1);
-                        columnElement.Add(CA2);
+                        columnElement.Add(new XAttribute("Name", column.Name));
+                        columnElement.Add(new XAttribute("RemoteName", column.RemoteName));
 
                         tableElement.Add(columnElement);
                     }

@@ -119,12 +119,12 @@ namespace Sync.Library
             {
                 // The insert procedure returns the new ID through this ref argument, and a null
                 // result leaves ID at 0.
-                int? isNull = new int?(0);
+                int? newID = 0;
                 ctx.DataContext.AddSyncInfo(
                     this.xml,
                     this.description,
-                    ref isNull);
-                this.iD = isNull ?? 0;
+                    ref newID);
+                this.iD = newID ?? 0;
                 // After the insert the object counts as stored, so a later save updates the row
                 // with the ID that was returned.
                 MarkOld();
@@ -139,7 +139,7 @@ namespace Sync.Library
             using (var ctx = ContextManager<DALRetail.RetailDataContext>.GetManager(Settings.ConnStringMain, false))
             {
                 ctx.DataContext.UpdateSyncInfo(
-                    new int?(this.iD),
+                    this.iD,
                     this.xml,
                     this.description);
                 MarkOld();
